@@ -14,6 +14,10 @@ public interface ICatalogStore
     Task UpsertParentStateAsync(CatalogParentState state, CancellationToken ct);
     Task SetMediaStateAsync(string parentKey, MediaOwnershipState state, CancellationToken ct);
     Task UpsertCatalogShapeAsync(CatalogParent parent, CancellationToken ct);
+    /// <summary>
+    /// Null means no shape was stored for this parent; otherwise the parent as last read from PHC.
+    /// </summary>
+    Task<CatalogParent?> GetCatalogShapeAsync(string parentKey, CancellationToken ct);
     Task SetCurrentCatalogScopeAsync(IReadOnlyCollection<string> parentKeys, CancellationToken ct);
     Task<WooParentMapping?> FindParentMappingAsync(string parentKey, CancellationToken ct);
     Task UpsertParentMappingAsync(WooParentMapping mapping, CancellationToken ct);

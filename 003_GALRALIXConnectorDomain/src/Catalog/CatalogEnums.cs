@@ -1,0 +1,5 @@
+namespace GALRALIX.Connector.Domain.Catalog;
+
+public enum CatalogProductKind { Simple, Variable }
+
+public enum MediaOwnershipState { NotAnalyzed, Imported, Managed }
