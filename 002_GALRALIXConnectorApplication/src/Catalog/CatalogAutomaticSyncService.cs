@@ -404,7 +404,7 @@ public sealed class CatalogAutomaticSyncService
         int capacity,
         CancellationToken ct)
     {
-        if (policy == CatalogIneligibleProductPolicy.Ignore || capacity <= 0)
+        if (policy == CatalogIneligibleProductPolicy.KeepPublished || capacity <= 0)
             return LifecycleBatchResult.Empty;
 
         // The dictionary is keyed by parent, so a product both ineligible and outside the catalog

@@ -3,7 +3,7 @@ using GALRALIX.Connector.Domain.Catalog;
 namespace GALRALIX.Connector.Application.Catalog;
 
 /// <summary>
-/// Collects the problems in a grouped product. Issues with RequiresHoldBack true block publishing,
+/// Collects the problems in a grouped product. Issues with IsBlocking true block publishing,
 /// and the others are warnings.
 /// </summary>
 public static class CatalogGroupValidator
@@ -18,7 +18,7 @@ public static class CatalogGroupValidator
             issues.Add(new CatalogValidationIssue(
                 "missing-name",
                 "O artigo não tem nome interno nem 'Descrição para site' no PHC.",
-                RequiresHoldBack: true));
+                IsBlocking: true));
         }
         else if (parent.HasMissingWebName || parent.SourceWebNames.Count == 0)
         {
@@ -27,7 +27,7 @@ public static class CatalogGroupValidator
                 parent.SourceWebNames.Count == 0
                     ? "A 'Descrição para site' está vazia no PHC; será usado o nome interno do artigo."
                     : "A 'Descrição para site' está vazia em algumas linhas; será usado o nome para site disponível no artigo.",
-                RequiresHoldBack: false));
+                IsBlocking: false));
         }
 
         // Anything other than "HOMEM" is rejected, including a null gender.
@@ -36,7 +36,7 @@ public static class CatalogGroupValidator
             issues.Add(new CatalogValidationIssue(
                 "invalid-gender",
                 "O produto não pertence ao género Homem.",
-                RequiresHoldBack: true));
+                IsBlocking: true));
         }
 
         if (string.IsNullOrWhiteSpace(parent.Family))
@@ -44,7 +44,7 @@ public static class CatalogGroupValidator
             issues.Add(new CatalogValidationIssue(
                 "missing-family",
                 "O produto não tem Família; falta a categoria principal no WooCommerce.",
-                RequiresHoldBack: true));
+                IsBlocking: true));
         }
 
         // Compares SKUs trimmed and ignoring case, so "AB1" and "ab1 " count as duplicates. Only
@@ -56,10 +56,10 @@ public static class CatalogGroupValidator
             issues.Add(new CatalogValidationIssue(
                 "duplicate-sku",
                 $"O SKU de variação '{duplicatedSku.Key}' aparece mais do que uma vez no grupo.",
-                RequiresHoldBack: true));
+                IsBlocking: true));
         }
 
-        if (parent.Kind == CatalogProductKind.VariableParent)
+        if (parent.Kind == CatalogProductKind.Variable)
         {
             var duplicatedAttribute = parent.Variants
                 .GroupBy(x => x.Color.Trim().ToUpperInvariant() + "\u001F" + x.Size.Trim().ToUpperInvariant(), StringComparer.Ordinal)
@@ -69,7 +69,7 @@ public static class CatalogGroupValidator
                 issues.Add(new CatalogValidationIssue(
                     "duplicate-color-size",
                     "Existem duas variações com a mesma combinação de Cor e Tamanho.",
-                    RequiresHoldBack: true));
+                    IsBlocking: true));
             }
 
             // A single variant with no colour and no size is allowed. This only flags when there
@@ -79,7 +79,7 @@ public static class CatalogGroupValidator
                 issues.Add(new CatalogValidationIssue(
                     "missing-variation-axis",
                     "O produto variável tem várias linhas de stock mas não tem Cor nem Tamanho para as distinguir.",
-                    RequiresHoldBack: true));
+                    IsBlocking: true));
             }
         }
 
@@ -89,7 +89,7 @@ public static class CatalogGroupValidator
             issues.Add(new CatalogValidationIssue(
                 "conflicting-brand",
                 "As linhas agrupadas têm marcas diferentes no PHC.",
-                RequiresHoldBack: true));
+                IsBlocking: true));
         }
 
         if (parent.SourceWebNames.Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).Skip(1).Any())
@@ -97,7 +97,7 @@ public static class CatalogGroupValidator
             issues.Add(new CatalogValidationIssue(
                 "conflicting-name",
                 "As linhas agrupadas têm 'Descrição para site' diferentes no PHC.",
-                RequiresHoldBack: true));
+                IsBlocking: true));
         }
 
         return issues;

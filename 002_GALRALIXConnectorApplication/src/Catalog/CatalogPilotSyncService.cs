@@ -137,7 +137,7 @@ public sealed partial class CatalogPilotSyncService
                         WooProductId: result.WooProductId,
                         Action: result.Status,
                         Status: "success",
-                        Message: result.Warnings.Count == 0
+                        Detail: result.Warnings.Count == 0
                             ? null
                             : string.Join(" | ", result.Warnings),
                         OccurredAt: DateTimeOffset.UtcNow), ct);
@@ -170,15 +170,15 @@ public sealed partial class CatalogPilotSyncService
                     }
                     results.Add(new CatalogPilotSyncProductResult(
                         ParentKey: key,
-                        ParentSku: key,
+                        Name: key,
                         Status: "failed",
                         WooProductId: null,
-                        MediaUploaded: 0,
-                        MediaRelinked: 0,
-                        VariantsCreated: 0,
-                        VariantsUpdated: 0,
+                        VariationsCreated: 0,
+                        VariationsUpdated: 0,
+                        VariationsUnchanged: 0,
+                        UploadedImages: 0,
                         Warnings: Array.Empty<string>(),
-                        ErrorMessage: error));
+                        Error: error));
 
                     // The failed entry still carries the shop product id when a mapping exists, so
                     // the history points to the right product even though the result itself has no
@@ -190,7 +190,7 @@ public sealed partial class CatalogPilotSyncService
                         WooProductId: mapping?.WooProductId,
                         Action: "sync",
                         Status: "failed",
-                        Message: error,
+                        Detail: error,
                         OccurredAt: DateTimeOffset.UtcNow), ct);
                 }
             }
@@ -211,17 +211,17 @@ public sealed partial class CatalogPilotSyncService
             await _runs.FinishAsync(
                 run.Id,
                 status: failed == 0 ? "completed" : "completed_with_errors",
-                failureMessage: failed == 0
+                error: failed == 0
                     ? null
                     : $"{failed} produto(s) falharam na sincronização real.",
                 ct);
 
             return new CatalogPilotSyncResult(
                 RunId: run.Id,
-                RequestedCount: keys.Length,
-                SucceededCount: succeeded,
-                FailedCount: failed,
-                Results: results);
+                Requested: keys.Length,
+                Succeeded: succeeded,
+                Failed: failed,
+                Products: results);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -269,7 +269,7 @@ public sealed partial class CatalogPilotSyncService
             attributeBindings.Add(new WooAttributeBinding(
                 AttributeId: attributeId,
                 Name: attribute.Name,
-                Values: attribute.Values,
+                Options: attribute.Values,
                 IsVariation: attribute.IsVariation,
                 IsVisible: attribute.IsVisible));
         }

@@ -122,7 +122,7 @@ public sealed class CatalogTaxonomyEnricher
                 name,
                 result.OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToArray(),
                 isVariation,
-                visible: true));
+                IsVisible: true));
         }
     }
 }

@@ -23,8 +23,8 @@ public static class PublicationPolicyEvaluator
     }
 
     public static PublicationDecision Evaluate(
-        string family,
-        string subFamily,
+        string? family,
+        string? subFamily,
         IReadOnlyList<string> tags,
         int photoCount,
         int missingPhotoColors,
@@ -44,13 +44,13 @@ public static class PublicationPolicyEvaluator
 
         // Category keys are compared ignoring case. They must be built with BuildCategoryKey to
         // match.
-        var categoryMatches = rules.CategoryMode == PublicationCategoryMode.PublishAll
+        var categoryMatches = rules.CategoryMode == PublicationSelectionMode.All
             || (rules.SelectedCategoryKeys ?? Array.Empty<string>())
                 .Any(x => string.Equals(x, categoryKey, StringComparison.OrdinalIgnoreCase));
 
         IReadOnlyList<string> matchedTags;
         bool tagOk;
-        if (rules.TagMode == PublicationTagMode.PublishAll)
+        if (rules.TagMode == PublicationSelectionMode.All)
         {
             // Even in publish-all mode, an untagged product needs IncludeProductsWithoutTags.
             tagOk = productTags.Length > 0 || rules.IncludeProductsWithoutTags;
@@ -92,7 +92,7 @@ public static class PublicationPolicyEvaluator
             : "Produto sem fotografia.");
 
         return new PublicationDecision(
-            shouldPublish: categoryMatches && tagOk && photoOk,
+            IsEligible: categoryMatches && tagOk && photoOk,
             categoryMatches,
             tagOk,
             photoOk,

@@ -72,7 +72,7 @@ public sealed class PublicationRulesService
             .ToArray();
         var categoryMode = Enum.IsDefined(rules.CategoryMode) ? rules.CategoryMode : PublicationSelectionMode.All;
         var tagMode = Enum.IsDefined(rules.TagMode) ? rules.TagMode : PublicationSelectionMode.All;
-        var photoPolicy = Enum.IsDefined(rules.PhotoPolicy) ? rules.PhotoPolicy : PublicationPhotoPolicy.None;
+        var photoPolicy = Enum.IsDefined(rules.PhotoPolicy) ? rules.PhotoPolicy : PublicationPhotoPolicy.AllowMissing;
         return rules with
         {
             CategoryMode = categoryMode,

@@ -45,7 +45,7 @@ public sealed class V1CatalogMigrationService
         {
             // Parents that are not Standard or that have several variants are never linked. Each
             // of their variants that has an old mapping is counted as seen and skipped.
-            if (parent.Kind != CatalogProductKind.Standard || parent.Variants.Count != 1)
+            if (parent.Kind != CatalogProductKind.Simple || parent.Variants.Count != 1)
             {
                 foreach (var variant in parent.Variants)
                 {

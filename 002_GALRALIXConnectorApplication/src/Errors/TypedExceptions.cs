@@ -90,3 +90,13 @@ public sealed class MissingTaxMappingException : PermanentSyncException
 
     public decimal Rate { get; }
 }
+
+/// <summary>
+/// A failure that retrying cannot fix; the job processor dead-letters it at once.
+/// </summary>
+public class PermanentSyncException : Exception
+{
+    public PermanentSyncException(string message) : base(message)
+    {
+    }
+}

@@ -72,7 +72,7 @@ public sealed class SyncJobProcessor
                 // With no stored mapping, an update or restore that carries a shop id trusts that
                 // id and skips the stock code lookup. The id is recorded as "linked" so later jobs
                 // find it through the mapping.
-                if ((payload.Action is SyncAction.Update or SyncAction.Restore)
+                if ((payload.Action is SyncAction.UpdateWebProduct or SyncAction.LinkAndReconcile)
                     && payload.WooProductId is not null)
                 {
                     wooProductId = payload.WooProductId.Value;
@@ -157,7 +157,7 @@ public sealed class SyncJobProcessor
             // Only retryable failures are retried, and only while the new attempt count is below
             // 5. The fifth failed attempt is dead-lettered even if it was retryable. Permanent
             // failures are dead-lettered on their first attempt.
-            if (classification == FailureClassification.Retryable && attempts < 5)
+            if (classification == FailureKind.Transient && attempts < 5)
             {
                 // The random value in [0, 1) is passed with the attempt number so jobs that failed
                 // together get spread-out retry times.

@@ -13,4 +13,4 @@ public sealed record CatalogPilotSyncProductResult(
     int VariationsUnchanged,
     int UploadedImages,
     IReadOnlyList<string> Warnings,
-    string Error);
+    string? Error);

@@ -1,4 +1,3 @@
-using GALRALIX.Connector.Domain.Entities;
 
 namespace GALRALIX.Connector.Application.Models;
 

@@ -46,5 +46,5 @@ public sealed record CatalogSyncHistoryEntry(
     long? WooProductId,
     string Action,
     string Status,
-    string Detail,
+    string? Detail,
     DateTimeOffset OccurredAt);

@@ -5,5 +5,5 @@ namespace GALRALIX.Connector.Application.Models;
 /// </summary>
 public sealed record PublicationCategoryItem(
     string Key,
-    string SubFamily,
+    string? SubFamily,
     int ProductCount);

@@ -16,7 +16,7 @@ public sealed record SyncRunRecord(
     int UnchangedCount,
     int FailedCount,
     string Status,
-    string LastError);
+    string? LastError);
 
 /// <summary>
 /// The counts are stored apart from Items, and nothing here ties them to Items.Count.

@@ -45,8 +45,8 @@ public sealed class ProductScanService
                 case GALRALIX.Connector.Domain.Sync.SyncAction.UpdateWebProduct:
                 case GALRALIX.Connector.Domain.Sync.SyncAction.LinkAndReconcile:updated++;break;
             }
-            // Report mode only counts and previews. Items without a product are never queued.
-            if(currentMode==GALRALIX.Connector.Domain.Sync.SyncMode.Report||item.Product is null)return;
+            // DryRun mode only counts and previews. Items without a product are never queued.
+            if(currentMode==GALRALIX.Connector.Domain.Sync.SyncMode.DryRun||item.Product is null)return;
             var payload=JsonSerializer.Serialize(new ProductSyncJobPayload(item.Action,item.Product,item.ProductHash,item.WooProductId),JsonOptions);
             var jobType=item.Action switch{GALRALIX.Connector.Domain.Sync.SyncAction.CreateWebProduct=>"product.create",GALRALIX.Connector.Domain.Sync.SyncAction.UpdateWebProduct=>"product.update",GALRALIX.Connector.Domain.Sync.SyncAction.LinkAndReconcile=>"product.link",_=>"product.sync"};
             // The job carries the product hash, so the worker can compare it with the hash the
@@ -55,9 +55,9 @@ public sealed class ProductScanService
         }
         try
         {
-            // Only an Import with a reference fetches one article. If the reference is not found,
+            // Only a SingleProduct run with a reference fetches one article. If the reference is not found,
             // the run completes with zero seen.
-            if(mode==GALRALIX.Connector.Domain.Sync.SyncMode.Import && !string.IsNullOrWhiteSpace(reference))
+            if(mode==GALRALIX.Connector.Domain.Sync.SyncMode.SingleProduct && !string.IsNullOrWhiteSpace(reference))
             {
                 var snapshot=await _phc.GetProductAsync(reference,ct);
                 if(snapshot is not null)await PlanSnapshotAsync(snapshot,mode,settings,ct);

@@ -31,7 +31,7 @@ public static class CatalogFingerprints
             HashLines(parent.Variants.OrderBy(x => x.Sku, StringComparer.OrdinalIgnoreCase).SelectMany(x => new[]
             {
                 x.Sku.Trim(), x.Color.Trim(), x.Size.Trim(), x.RegularPrice.ToString("0.####", CultureInfo.InvariantCulture),
-                x.StockQuantity.ToString(CultureInfo.InvariantCulture), x.TaxRate.ToString("0.####", CultureInfo.InvariantCulture), x.TaxClass.Trim(), x.IsActive ? "1" : "0",
+                x.StockQuantity.ToString(CultureInfo.InvariantCulture), x.TaxRate.ToString("0.####", CultureInfo.InvariantCulture), x.TaxClass?.Trim() ?? string.Empty, x.IsActive ? "1" : "0",
             })),
             ComputeMedia(media));
     }
@@ -47,7 +47,7 @@ public static class CatalogFingerprints
             .OrderBy(x => x.Color, StringComparer.OrdinalIgnoreCase)
             .ThenBy(x => x.SortOrder)
             .ThenBy(x => x.AssetId, StringComparer.OrdinalIgnoreCase)
-            .Select(x => $"{x.Color.Trim()}|{x.AssetId.Trim()}|{x.SortOrder.ToString(CultureInfo.InvariantCulture)}|{(x.IsPrimary ? 1 : 0)}"));
+            .Select(x => $"{x.Color?.Trim()}|{x.AssetId.Trim()}|{x.SortOrder.ToString(CultureInfo.InvariantCulture)}|{(x.IsPrimary ? 1 : 0)}"));
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(payload))).ToLowerInvariant();
     }
 
@@ -57,7 +57,7 @@ public static class CatalogFingerprints
     public static string ComputeVariant(CatalogVariant variant) => HashLines(
     [
         variant.Sku.Trim(), variant.Color.Trim(), variant.Size.Trim(), variant.RegularPrice.ToString("0.####", CultureInfo.InvariantCulture),
-        variant.StockQuantity.ToString(CultureInfo.InvariantCulture), variant.TaxRate.ToString("0.####", CultureInfo.InvariantCulture), variant.TaxClass.Trim(), variant.IsActive ? "1" : "0",
+        variant.StockQuantity.ToString(CultureInfo.InvariantCulture), variant.TaxRate.ToString("0.####", CultureInfo.InvariantCulture), variant.TaxClass?.Trim() ?? string.Empty, variant.IsActive ? "1" : "0",
     ]);
 
     /// <summary>

@@ -10,5 +10,5 @@ public sealed record SyncPlanItem(
     SyncAction Action,
     long? WooProductId,
     string ProductHash,
-    NormalizedProduct Product,
+    NormalizedProduct? Product,
     string? InterventionReason);

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using GALRALIX.Connector.Application.Abstractions;
 using GALRALIX.Connector.Application.Models;
+using GALRALIX.Connector.Application.Media;
 
 namespace GALRALIX.Connector.Application.Media.Suppliers;
 
