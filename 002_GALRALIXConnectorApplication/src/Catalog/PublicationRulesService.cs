@@ -51,7 +51,7 @@ public sealed class PublicationRulesService
     /// Every rule set passes through here before it is saved or evaluated. Blank entries and
     /// entries over the length limit are dropped, duplicates are removed ignoring case, and the
     /// lists are capped at 500 category keys and 250 tags. Undefined enum values fall back to All
-    /// or None.
+    /// or AllowMissing.
     /// </summary>
     public static PublicationRules Normalize(PublicationRules rules)
     {
