@@ -88,6 +88,142 @@ public sealed class CatalogAutoSyncCoordinator
     }
 
     /// <summary>
+    /// Runs one automatic cycle unless another read or sync holds the gate; a refused start
+    /// returns the stored state unchanged.
+    /// </summary>
+    public async Task<(bool Started, CatalogAutomaticSyncState State)> TryRunAsync(string trigger, CancellationToken ct)
+    {
+        if (!await _gate.WaitAsync(0, ct))
+        {
+            return (false, await GetStateAsync(ct));
+        }
+
+        try
+        {
+            return (true, await RunCycleAsync(trigger, ct));
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Reads the PHC catalogue (the dry run) under the same gate as the syncs and keeps
+    /// catalog.read.state current; startFullSync runs an automatic cycle right after a good read.
+    /// Null means the gate was busy. A failed read is recorded and rethrown.
+    /// </summary>
+    public async Task<CatalogDryRunResult?> TryReadCatalogAsync(bool startFullSync, CancellationToken ct)
+    {
+        if (!await _gate.WaitAsync(0, ct))
+        {
+            return null;
+        }
+
+        try
+        {
+            var interval = TimeSpan.FromMinutes(CatalogReadSettings.Normalize(
+                await _settings.GetAsync<CatalogReadSettings>("catalog.read.settings", ct)).IntervalMinutes);
+            var state = await _settings.GetAsync<CatalogReadState>("catalog.read.state", ct)
+                ?? new CatalogReadState("waiting", null, null, null, 0, 0, 0, null);
+            state = state with { Status = "reading", LastStartedAt = DateTimeOffset.UtcNow, LastError = null };
+            await _settings.SetAsync("catalog.read.state", state, DateTimeOffset.UtcNow, ct);
+            CatalogDryRunResult result;
+            try
+            {
+                using var scope = _scopes.CreateScope();
+                result = await scope.ServiceProvider.GetRequiredService<CatalogScanService>().DryRunAsync(ct);
+            }
+            catch (Exception exception)
+            {
+                var finished = DateTimeOffset.UtcNow;
+                // CancellationToken.None: a stopping service still leaves a readable state behind.
+                await _settings.SetAsync("catalog.read.state", state with
+                {
+                    Status = "failed",
+                    LastFinishedAt = finished,
+                    NextRunAt = finished + interval,
+                    LastError = Sanitize(exception.Message)
+                }, finished, CancellationToken.None);
+                throw;
+            }
+
+            var done = DateTimeOffset.UtcNow;
+            await _settings.SetAsync("catalog.read.state", new CatalogReadState(
+                "completed", state.LastStartedAt, done, done + interval,
+                result.ParentCount, result.Items.Count, result.BlockingCount, null), done, ct);
+            _logger.LogInformation("Leitura do catálogo PHC concluída: produtos={Products}, variantes={Variants}, bloqueios={Blocking}.", result.ParentCount, result.Items.Count, result.BlockingCount);
+            if (startFullSync)
+            {
+                await RunCycleAsync("read", ct);
+            }
+
+            return result;
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    // Called with the gate held. A failing cycle ends as status "failed" with its error instead of
+    // throwing, so callers (and the failure pause) read the outcome from the state.
+    private async Task<CatalogAutomaticSyncState> RunCycleAsync(string trigger, CancellationToken ct)
+    {
+        var config = CatalogAutomaticSyncSettings.Normalize(
+            await _settings.GetAsync<CatalogAutomaticSyncSettings>("catalog.automatic_sync", ct));
+        var state = await GetStateAsync(ct) with { Status = "running", LastStartedAt = DateTimeOffset.UtcNow };
+        await SaveStateAsync(state, ct);
+        _sending = true;
+        try
+        {
+            using var scope = _scopes.CreateScope();
+            var result = await scope.ServiceProvider.GetRequiredService<CatalogAutomaticSyncService>()
+                .RunCycleAsync(config.MaxProductsPerCycle, ct);
+            var initial = await _settings.GetAsync<CatalogInitialSyncState>("catalog.initial_sync.state", ct)
+                ?? CatalogInitialSyncState.Empty;
+            var finished = DateTimeOffset.UtcNow;
+            state = state with
+            {
+                Status = !config.Enabled ? "paused"
+                    : CatalogInitialSyncState.IsCompletedStatus(initial.Status) ? "scheduled" : "initial_sync_pending",
+                LastFinishedAt = finished,
+                NextRunAt = config.Enabled ? finished.AddMinutes(config.IntervalMinutes) : null,
+                LastCatalogProducts = result.CatalogProducts,
+                LastChangedProducts = result.ChangedProducts,
+                LastAttemptedProducts = result.AttemptedProducts,
+                LastSucceededProducts = result.SucceededProducts,
+                LastFailedProducts = result.FailedProducts,
+                LastDeferredProducts = result.DeferredProducts,
+                LastBlockingProducts = result.BlockingProducts,
+                LastError = result.FailureSummaries.Count == 0 ? null : Sanitize(string.Join(" | ", result.FailureSummaries.Take(3)))
+            };
+            _logger.LogInformation("Ciclo automático ({Trigger}) concluído: tentados={Attempted}, sucesso={Succeeded}, falhas={Failed}.", trigger, result.AttemptedProducts, result.SucceededProducts, result.FailedProducts);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException || !ct.IsCancellationRequested)
+        {
+            _logger.LogError(exception, "Ciclo automático ({Trigger}) falhou.", trigger);
+            var finished = DateTimeOffset.UtcNow;
+            state = state with
+            {
+                Status = "failed",
+                LastFinishedAt = finished,
+                NextRunAt = config.Enabled ? finished.AddMinutes(config.IntervalMinutes) : null,
+                LastError = Sanitize(exception.Message)
+            };
+        }
+        finally
+        {
+            _sending = false;
+        }
+
+        await SaveStateAsync(state, CancellationToken.None);
+        return state;
+    }
+
+    private static string Sanitize(string message) => message.Length <= 500 ? message : message[..500];
+
+    /// <summary>
     /// When no state has been stored yet, CatalogAutomaticSyncState.Empty is returned instead of
     /// null.
     /// </summary>
