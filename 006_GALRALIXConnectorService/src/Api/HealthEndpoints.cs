@@ -18,7 +18,7 @@ public static class HealthEndpoints
         // together with the client.
         endpoints.MapGet("/api/desktop/status", () => Results.Ok(new
         {
-            contractVersion = "zgconnector.desktop.v1",
+            appId = "zgconnector.desktop.v1",
             connectorVersion = "56.0.1"
         }));
 

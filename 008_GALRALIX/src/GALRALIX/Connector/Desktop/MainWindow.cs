@@ -41,7 +41,7 @@ internal sealed class MainWindow : Form
     public MainWindow()
     {
         Text = "ZGconnector · Professional";
-        Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!);
+        Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
         MinimumSize = new Size(960, 680);
         Size = new Size(1380, 900);
         StartPosition = FormStartPosition.CenterScreen;
@@ -172,7 +172,7 @@ internal sealed class MainWindow : Form
                 return false;
             }
 
-            await using Stream stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+            using Stream stream = await response.Content.ReadAsStreamAsync(deadline.Token);
             // One byte more than the 8192 allowed. Filling the whole buffer means the body is
             // larger than 8192 bytes, and the reply is rejected.
             byte[] buffer = new byte[8193];
@@ -261,12 +261,12 @@ internal sealed class MainWindow : Form
             core.NavigationStarting += (_, e) =>
             {
                 NavigationTarget target = NavigationPolicy.Classify(e.Uri);
-                if (target == NavigationTarget.Local)
+                if (target == NavigationTarget.Application)
                 {
                     return;
                 }
                 e.Cancel = true;
-                if (e.IsUserInitiated && target == NavigationTarget.External)
+                if (e.IsUserInitiated && target == NavigationTarget.ExternalBrowser)
                 {
                     OpenExternal(e.Uri);
                 }
@@ -274,7 +274,7 @@ internal sealed class MainWindow : Form
             // Frames may load only Local targets, and nothing is opened externally.
             core.FrameNavigationStarting += (_, e) =>
             {
-                if (NavigationPolicy.Classify(e.Uri) != NavigationTarget.Local)
+                if (NavigationPolicy.Classify(e.Uri) != NavigationTarget.Application)
                 {
                     e.Cancel = true;
                 }
@@ -289,11 +289,11 @@ internal sealed class MainWindow : Form
                     return;
                 }
                 NavigationTarget target = NavigationPolicy.Classify(e.Uri);
-                if (target == NavigationTarget.Local)
+                if (target == NavigationTarget.Application)
                 {
                     core.Navigate(e.Uri);
                 }
-                else if (target == NavigationTarget.External)
+                else if (target == NavigationTarget.ExternalBrowser)
                 {
                     OpenExternal(e.Uri);
                 }
@@ -305,7 +305,7 @@ internal sealed class MainWindow : Form
                 string uri = e.DownloadOperation.Uri;
                 // Downloads are allowed only for Local targets or for blob URLs created by the
                 // service's own origin.
-                if (NavigationPolicy.Classify(uri) != NavigationTarget.Local && !uri.StartsWith("blob:http://127.0.0.1:5208/", StringComparison.Ordinal))
+                if (NavigationPolicy.Classify(uri) != NavigationTarget.Application && !uri.StartsWith("blob:http://127.0.0.1:5208/", StringComparison.Ordinal))
                 {
                     e.Cancel = true;
                 }
