@@ -61,6 +61,10 @@ internal sealed class TdsSession(PhcSqlServerHost host, TcpClient client)
         {
             // The client went away or the host is stopping.
         }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"Sessão terminada por erro: {ex.Message}");
+        }
         finally
         {
             db?.Dispose();
