@@ -5,6 +5,6 @@ namespace GALRALIX.Connector.Application.Models;
 /// </summary>
 public sealed record TaxonomyMapping(
     string PhcFamily,
-    string WooCategoryPath,
+    string? WooCategoryPath,
     bool Ignore,
     DateTimeOffset UpdatedAt);

@@ -7,7 +7,7 @@ public sealed record SupplierCandidate(string Id, string PreviewUrl, string Sour
 public sealed record SupplierSearchResult(string SessionId, string ParentKey, string Reference, string SupplierName, string[] Colors, SupplierCandidate[] Images, string[] Warnings);
 public sealed record SupplierSelection(string CandidateId, string Color, bool Primary = false);
 public sealed record SupplierImportRequest(string SessionId, string ParentKey, SupplierSelection[] Images);
-public sealed record SupplierImportItem(string CandidateId, string AssetId, string Error);
+public sealed record SupplierImportItem(string CandidateId, string AssetId, string? Error);
 /// <summary>
 /// An item counts as imported only when Error is null, so an empty error string still counts as
 /// failed; the two counts always sum to Items.Length.

@@ -2,7 +2,7 @@ namespace GALRALIX.Connector.Application.Media.Suppliers;
 
 public sealed record SupplierDownload(byte[] Bytes, string ContentType, Uri FinalUri);
 
-/// <summary>SearchUrl holds "{ref}" where the manufacturer reference goes; Kind selects parser rules.</summary>
+/// <summary>SearchUrl holds "{ref}" where the manufacturer reference goes.</summary>
 public sealed record SupplierDefinition(string Id, string Name, string[] Brands, string SearchUrl, string Kind);
 
 public sealed record SupplierSettings(SupplierDefinition[] Suppliers)

@@ -127,6 +127,54 @@ public sealed class SupplierPhotoService(ISettingsStore settings, ICatalogStore 
         return await reader.ReadAsync(image.Url, [image.Url.IdnHost], true, ct);
     }
 
+    /// <summary>
+    /// Imports the chosen candidates one by one, each under its chosen product colour; a failed
+    /// candidate is reported in its item and does not stop the others.
+    /// </summary>
+    public async Task<SupplierImportResult> ImportAsync(SupplierImportRequest request, CancellationToken ct)
+    {
+        if (request?.Images is null || request.Images.Length is 0 or > 40) throw new InvalidDataException("Escolha entre 1 e 40 fotografias para importar.");
+        var session = GetSession(request.SessionId);
+        if (!string.Equals(session.ParentKey, request.ParentKey?.Trim(), StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Esta pesquisa pertence a outro produto. Pesquise novamente.");
+        // Imports are serialised so two requests never append to the same colour at once.
+        await importGate.WaitAsync(ct);
+        try
+        {
+            var product = await catalog.GetProductAsync(session.ParentKey, ct) ?? throw new InvalidDataException("Produto não encontrado no catálogo.");
+            var colors = Colors(product);
+            var items = new List<SupplierImportItem>();
+            foreach (var selection in request.Images)
+            {
+                try
+                {
+                    if (selection is null || !session.Images.TryGetValue(selection.CandidateId ?? string.Empty, out var image)) throw new InvalidDataException("Imagem não encontrada nesta pesquisa.");
+                    var color = colors.FirstOrDefault(x => string.Equals(x, selection.Color?.Trim(), StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidDataException("A cor escolhida não pertence a este produto.");
+                    var download = await reader.ReadAsync(image.Url, [image.Url.IdnHost], true, ct);
+                    using var content = new MemoryStream(download.Bytes, writable: false);
+                    var asset = await uploader.SaveAsync(session.ParentKey, color, content, Path.GetFileName(download.FinalUri.AbsolutePath), download.ContentType, ct);
+                    if (selection.Primary)
+                    {
+                        var current = (await media.ListAssignmentsAsync(session.ParentKey, ct))
+                            .Where(x => string.Equals(x.Color, color, StringComparison.OrdinalIgnoreCase))
+                            .OrderBy(x => x.SortOrder)
+                            .Select(x => x with { IsPrimary = string.Equals(x.AssetId, asset.Id, StringComparison.OrdinalIgnoreCase) })
+                            .ToArray();
+                        await media.ReplaceAssignmentsAsync(session.ParentKey, color, current, ct);
+                    }
+
+                    items.Add(new SupplierImportItem(selection.CandidateId!, asset.Id, null));
+                }
+                catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or HttpRequestException)
+                {
+                    items.Add(new SupplierImportItem(selection?.CandidateId ?? string.Empty, string.Empty, ex.Message));
+                }
+            }
+
+            return new SupplierImportResult(items.ToArray());
+        }
+        finally { importGate.Release(); }
+    }
+
     private Session GetSession(string? id)
     {
         // Sessions older than 15 minutes are rejected even if not yet purged.
