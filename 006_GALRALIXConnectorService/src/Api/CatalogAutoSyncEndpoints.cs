@@ -71,9 +71,9 @@ public static class CatalogAutoSyncEndpoints
                 request.IneligibleProductPolicy));
             await settings.SetAsync(
                 "catalog.automatic_sync", normalized, DateTimeOffset.UtcNow, ct);
-            // Choosing block-until-fixed clears the catalog lifecycle states.
+            // Choosing keep-published clears the catalog lifecycle states.
             if (normalized.IneligibleProductPolicy
-                    == CatalogIneligibleProductPolicy.BlockUntilFixed)
+                    == CatalogIneligibleProductPolicy.KeepPublished)
             {
                 await catalog.ClearLifecycleStatesAsync(ct);
             }

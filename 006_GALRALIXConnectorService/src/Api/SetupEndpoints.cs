@@ -44,14 +44,14 @@ public static class SetupEndpoints
             {
                 completed = complete,
                 phc,
-                woocommerce = woo,
+                wooCommerce = woo,
                 rules,
                 phcPasswordSaved = !string.IsNullOrEmpty(phcSecret),
                 wooKeySaved = !string.IsNullOrEmpty(wooKeySecret),
                 wooSecretSaved = !string.IsNullOrEmpty(wooSecretSecret),
-                wordPressUsernameSaved = !string.IsNullOrEmpty(wpUserSecret),
-                wordPressPasswordSaved = !string.IsNullOrEmpty(wpPassSecret),
-                wordPressMedia = media,
+                wordpressUsernameConfigured = !string.IsNullOrEmpty(wpUserSecret),
+                wordpressApplicationPasswordConfigured = !string.IsNullOrEmpty(wpPassSecret),
+                wordpressMedia = media,
             });
         });
 
@@ -234,7 +234,7 @@ public static class SetupEndpoints
         {
             var config = CatalogReadSettings.Normalize(await settings.GetAsync<CatalogReadSettings>("catalog.read.settings", ct));
             var state = await settings.GetAsync<CatalogReadState>("catalog.read.state", ct) ?? new CatalogReadState("waiting", null, null, null, 0, 0, 0, null);
-            return Results.Ok(new { configuration = config, state });
+            return Results.Ok(new { settings = config, state });
         });
 
         endpoints.MapPost("/api/catalog-read/settings", async (CatalogReadSettings? request, ISettingsStore settings, CancellationToken ct) =>

@@ -108,6 +108,7 @@ public static class ServiceRegistration
         services.AddHostedService<ProtectionHostedService>();
         services.AddHostedService<CatalogReadHostedService>();
         services.AddHostedService<CatalogAutoSyncHostedService>();
+        services.AddHostedService<SyncCommandWorker>();
 
         // The named monitoring client allows 15 seconds per request and 5 seconds to connect, so
         // an unreachable endpoint gives up quickly.
