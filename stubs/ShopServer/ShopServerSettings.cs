@@ -2,8 +2,8 @@
 namespace ShopServer;
 
 /// <summary>
-/// Bound from the "ShopServer" section of appsettings.json, SHOPSERVER_ environment variables or
-/// --ShopServer:Name=value arguments. Port 0 takes a free port (tests).
+/// Bound from the "ShopServer" section of appsettings.json or --ShopServer:Name=value arguments.
+/// Port 0 takes a free port (tests).
 /// </summary>
 public sealed class ShopServerSettings
 {
