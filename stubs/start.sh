@@ -26,3 +26,9 @@ wait_for() {
 # Microsoft SQL Server (PHC): 127.0.0.1,14333, database PHCDEMO, logins in stubs/PhcSqlServer/appsettings.json.
 start PhcSqlServer
 wait_for PhcSqlServer "127.0.0.1,"
+
+# Shop (WooCommerce REST v3, WordPress media, monitor plugin, SMTP, supplier site fornecedor.example): https://localhost/ (443)
+grep -q 'fornecedor.example' /etc/hosts || echo '127.0.0.1 fornecedor.example' >> /etc/hosts
+start ShopServer --ShopServer:CertPath="$RUN_DIR/shop-cert.pem" --ShopServer:Smtp:Folder="$RUN_DIR/mail"
+wait_for ShopServer "ShopServer em"
+echo "Before starting the service: export SSL_CERT_FILE=$RUN_DIR/shop-cert.pem"
