@@ -58,6 +58,8 @@ public class LicenceTests
         var client = await CsrfClientAsync(app);
 
         Assert.Equal("unlicensed", (await client.GetFromJsonAsync<LicenseResult>("/api/license/status"))!.Status);
+        // Recovery works on a fresh installation too, before any secret was stored.
+        (await client.PostAsJsonAsync("/api/license/recover", new { confirmNewInstallation = true })).EnsureSuccessStatusCode();
         var request = await (await client.PostAsJsonAsync("/api/license/request", new { storeUrl = "https://loja.example/" })).Content.ReadFromJsonAsync<ActivationRequest>();
         Assert.Equal("https://loja.example", request!.StoreUrl);
         // The request file is what the vendor reads back.

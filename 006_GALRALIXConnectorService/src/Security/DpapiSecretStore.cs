@@ -49,7 +49,8 @@ public sealed class DpapiSecretStore(string path) : ISecretStore
         await _gate.WaitAsync(ct);
         try
         {
-            File.Delete(file);
+            // File.Delete ignores a missing file but not a missing folder, which is the state before any secret.
+            if (File.Exists(file)) File.Delete(file);
         }
         finally
         {
