@@ -166,7 +166,7 @@ public sealed class WordPressMediaClient(HttpClient http, ISettingsStore setting
         }
     }
 
-    private sealed record MediaDto(long Id, string SourceUrl);
+    private sealed record MediaDto(long Id, [property: System.Text.Json.Serialization.JsonPropertyName("source_url")] string SourceUrl);
 
     public async Task<WordPressMediaDownload> DownloadAsync(string sourceUrl, CancellationToken ct)
     {

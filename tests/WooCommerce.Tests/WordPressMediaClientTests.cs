@@ -14,6 +14,7 @@ public sealed class WordPressMediaClientTests
 
         var found = await shop.Media.FindImageAsync(uploaded.Id, ct);
         Assert.EndsWith("/foto-azul.webp", found!.SourceUrl);
+        Assert.Equal(found, uploaded);
         lock (shop.Host.Store) Assert.Equal("Vestido azul", (string?)shop.Host.Store.Media[uploaded.Id]["alt_text"]);
         var download = await shop.Media.DownloadAsync(found.SourceUrl, ct);
         Assert.Equal(bytes, download.Content);
