@@ -9,7 +9,7 @@
       const c = s.claims;
       $('license-title').textContent = s.isValid ? 'Licença ativa' : 'Licença não ativa';
       $('license-detail').textContent = s.message + (c ? ` · ${c.customer} · ${c.edition} · válida até ${date(c.expiresAtUtc)}` : '');
-      $('license-badge').textContent = s.isValid ? 'Ativa' : s.status;
+      $('license-badge').textContent = s.isValid ? 'Ativa' : 'Inativa';
       $('license-badge').className = 'badge ' + (s.isValid ? 'ok' : 'error');
       if (c && !$('license-store').value) $('license-store').value = c.storeUrl;
     } catch (e) {
