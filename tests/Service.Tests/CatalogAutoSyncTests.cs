@@ -72,14 +72,16 @@ public class CatalogAutoSyncTests
         Assert.False((await client.GetFromJsonAsync<JsonElement>("/api/setup/state")).GetProperty("completed").GetBoolean());
 
         var categories = (await client.GetFromJsonAsync<JsonElement>("/api/publication/state")).GetProperty("categories");
-        var men = categories.EnumerateArray().SelectMany(x => x.GetProperty("items").EnumerateArray())
-            .Select(x => x.GetProperty("key").GetString()!).Where(x => x.StartsWith('H')).ToArray();
+        // The product with no family has no category to select; the women's family is left out.
+        var men = categories.EnumerateArray().Where(x => x.GetProperty("family").GetString() != "VESTIDOS")
+            .SelectMany(x => x.GetProperty("items").EnumerateArray()).Select(x => x.GetProperty("key").GetString()).ToArray();
         (await client.PostAsJsonAsync("/api/publication/rules", new
         {
             categoryMode = 1, selectedCategoryKeys = men, tagMode = 0, selectedTags = Array.Empty<string>(), includeProductsWithoutTags = true, photoPolicy = 0,
         })).EnsureSuccessStatusCode();
-        dryRun = await client.PostAsync("/api/setup/dry-run", null);
-        Assert.Equal(0, (await dryRun.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("blockingCount").GetInt32());
+        var result = await (await client.PostAsync("/api/setup/dry-run", null)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal(0, result.GetProperty("blockingCount").GetInt32());
+        Assert.Equal(8, result.GetProperty("eligibleParentCount").GetInt32());
         Assert.True((await client.GetFromJsonAsync<JsonElement>("/api/setup/state")).GetProperty("completed").GetBoolean());
     }
 
