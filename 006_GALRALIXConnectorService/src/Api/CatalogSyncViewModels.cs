@@ -20,7 +20,7 @@ public sealed record CatalogRetryFailedRequest(
 public sealed record CatalogFailedProductSummary(
     string ParentKey,
     long? WooProductId,
-    string Detail,
+    string? Detail,
     DateTimeOffset OccurredAt,
     int Attempts,
     DateTimeOffset NextRetryAt,
