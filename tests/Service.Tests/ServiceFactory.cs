@@ -51,8 +51,28 @@ public class ServiceFactory : WebApplicationFactory<Program>
     {
         RemoteCertificateValidationCallback callback = (_, certificate, _, errors) =>
             errors == SslPolicyErrors.None || (certificate is not null && _trusted.Contains(certificate.GetCertHashString()));
-        if (handler is SocketsHttpHandler sockets) sockets.SslOptions.RemoteCertificateValidationCallback = callback;
+        if (handler is SocketsHttpHandler sockets)
+        {
+            sockets.SslOptions.RemoteCertificateValidationCallback = callback;
+            sockets.ConnectCallback = ConnectAsync;
+        }
         else if (handler is HttpClientHandler client) client.ServerCertificateCustomValidationCallback = (m, c, ch, e) => callback(m, c, ch, e);
+    }
+
+    /// <summary>The shop stand-in's port that answers for the supplier site (https://fornecedor.example/).</summary>
+    public int? SupplierSitePort { get; set; }
+
+    // The supplier site must be reached on its public name and port 443, as the URL policy demands;
+    // the connection itself goes to the stand-in on loopback.
+    private async ValueTask<Stream> ConnectAsync(SocketsHttpConnectionContext context, CancellationToken ct)
+    {
+        var target = context.DnsEndPoint.Host == "fornecedor.example" && SupplierSitePort is { } port
+            ? new System.Net.DnsEndPoint("127.0.0.1", port)
+            : context.DnsEndPoint;
+        var socket = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp) { NoDelay = true };
+        try { await socket.ConnectAsync(target, ct); }
+        catch { socket.Dispose(); throw; }
+        return new System.Net.Sockets.NetworkStream(socket, ownsSocket: true);
     }
 
     /// <summary>A client that sends the antiforgery header the state-changing endpoints ask for.</summary>
