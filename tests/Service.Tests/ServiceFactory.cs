@@ -127,6 +127,8 @@ public class ServiceFactory : WebApplicationFactory<Program>
         var client = await CsrfClientAsync();
         var phc = StartPhc();
         var shop = await StartShopAsync();
+        // The scheduled read would start as soon as PHC is saved and hold the gate a test's own read needs.
+        (await client.PostAsJsonAsync("/api/catalog-read/settings", new { enabled = false, intervalMinutes = 15 })).EnsureSuccessStatusCode();
         (await client.PostAsJsonAsync("/api/setup/phc", PhcRequest(phc))).EnsureSuccessStatusCode();
         (await client.PostAsJsonAsync("/api/setup/woocommerce", ShopRequest(shop))).EnsureSuccessStatusCode();
         (await client.PostAsJsonAsync("/api/setup/rules", RulesRequest(new { phcRate = 23, wooTaxClassSlug = "standard" },
