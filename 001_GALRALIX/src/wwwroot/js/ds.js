@@ -32,7 +32,9 @@ window.ds = (() => {
     upload: (url, formData) => call('POST', url, formData, true),
     msg(el, text, ok = true) {
       el.textContent = text;
-      el.className = 'notice ' + (ok ? 'ok' : 'error');
+      el.classList.add('notice');
+      el.classList.toggle('ok', !!ok);
+      el.classList.toggle('error', !ok);
     },
   };
 })();
