@@ -3,6 +3,7 @@ using GALRALIX.Connector.Application.Configuration;
 using GALRALIX.Connector.Application.Jobs;
 using GALRALIX.Connector.Application.Products;
 using GALRALIX.Connector.Domain.Sync;
+using GALRALIX.Connector.Service.HostedServices;
 
 namespace GALRALIX.Connector.Service.Commands;
 
@@ -63,28 +64,8 @@ public sealed class SyncCommandWorker(
         }
     }
 
-    private async Task RunJobsAsync(CancellationToken ct)
-    {
-        using var timer = new PeriodicTimer(Tick, time);
-        try
-        {
-            do
-            {
-                try
-                {
-                    await TickAsync(ct);
-                }
-                catch (Exception ex) when (!ct.IsCancellationRequested)
-                {
-                    logger.LogError(ex, "Processamento da fila de sincronização falhou.");
-                }
-            }
-            while (await timer.WaitForNextTickAsync(ct));
-        }
-        catch (OperationCanceledException) when (ct.IsCancellationRequested)
-        {
-        }
-    }
+    private Task RunJobsAsync(CancellationToken ct)
+        => PeriodicLoop.RunAsync(time, Tick, TickAsync, logger, "Processamento da fila de sincronização falhou.", ct);
 
     private async Task TickAsync(CancellationToken ct)
     {

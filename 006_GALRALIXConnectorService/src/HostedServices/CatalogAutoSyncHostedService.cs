@@ -17,28 +17,8 @@ public sealed class CatalogAutoSyncHostedService(
     private static readonly TimeSpan Tick = TimeSpan.FromSeconds(5);
     private int _failedInRow;
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        using var timer = new PeriodicTimer(Tick, time);
-        try
-        {
-            do
-            {
-                try
-                {
-                    await TickAsync(stoppingToken);
-                }
-                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
-                {
-                    logger.LogError(ex, "Agendamento da sincronização automática falhou.");
-                }
-            }
-            while (await timer.WaitForNextTickAsync(stoppingToken));
-        }
-        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-        {
-        }
-    }
+    protected override Task ExecuteAsync(CancellationToken stoppingToken)
+        => PeriodicLoop.RunAsync(time, Tick, TickAsync, logger, "Agendamento da sincronização automática falhou.", stoppingToken);
 
     private async Task TickAsync(CancellationToken ct)
     {

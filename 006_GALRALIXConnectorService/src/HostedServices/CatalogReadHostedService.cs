@@ -17,29 +17,8 @@ public sealed class CatalogReadHostedService(
 {
     private static readonly TimeSpan Tick = TimeSpan.FromSeconds(5);
 
-    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
-    {
-        using var timer = new PeriodicTimer(Tick, time);
-        try
-        {
-            do
-            {
-                try
-                {
-                    await TickAsync(stoppingToken);
-                }
-                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
-                {
-                    // The coordinator has stored the failure in catalog.read.state.
-                    logger.LogError(ex, "Leitura agendada do catálogo PHC falhou.");
-                }
-            }
-            while (await timer.WaitForNextTickAsync(stoppingToken));
-        }
-        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
-        {
-        }
-    }
+    protected override Task ExecuteAsync(CancellationToken stoppingToken)
+        => PeriodicLoop.RunAsync(time, Tick, TickAsync, logger, "Leitura agendada do catálogo PHC falhou.", stoppingToken);
 
     private async Task TickAsync(CancellationToken ct)
     {
