@@ -256,7 +256,7 @@ internal sealed class MainWindow : Form
             core.Settings.IsStatusBarEnabled = false;
             core.Settings.IsGeneralAutofillEnabled = false;
             core.Settings.IsPasswordAutosaveEnabled = false;
-            // Only Local targets load in the view. User-initiated External targets open in the
+            // Only Application targets load in the view. User-initiated ExternalBrowser targets open in the
             // default browser, and every other target is simply blocked.
             core.NavigationStarting += (_, e) =>
             {
@@ -271,7 +271,7 @@ internal sealed class MainWindow : Form
                     OpenExternal(e.Uri);
                 }
             };
-            // Frames may load only Local targets, and nothing is opened externally.
+            // Frames may load only Application targets, and nothing is opened externally.
             core.FrameNavigationStarting += (_, e) =>
             {
                 if (NavigationPolicy.Classify(e.Uri) != NavigationTarget.Application)
@@ -303,7 +303,7 @@ internal sealed class MainWindow : Form
             core.DownloadStarting += (_, e) =>
             {
                 string uri = e.DownloadOperation.Uri;
-                // Downloads are allowed only for Local targets or for blob URLs created by the
+                // Downloads are allowed only for Application targets or for blob URLs created by the
                 // service's own origin.
                 if (NavigationPolicy.Classify(uri) != NavigationTarget.Application && !uri.StartsWith("blob:http://127.0.0.1:5208/", StringComparison.Ordinal))
                 {
