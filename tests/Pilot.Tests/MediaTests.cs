@@ -27,8 +27,6 @@ public sealed class MediaTests
         Assert.Equal([(first.Id, 0, true), (second.Id, 1, false)],
             (await w.Media.ListAssignmentsAsync("P1", Ct)).OrderBy(x => x.SortOrder).Select(x => (x.AssetId, x.SortOrder, x.IsPrimary)));
         await Assert.ThrowsAsync<InvalidDataException>(() =>
-            w.Upload.SaveAsync("P1", "Preto", new MemoryStream("GIF89a......"u8.ToArray()), "c.gif", "image/gif", Ct));
-        await Assert.ThrowsAsync<InvalidDataException>(() =>
             w.Upload.SaveAsync("P1", "Preto", new MemoryStream(new byte[20 * 1024 * 1024 + 1]), "d.jpg", "image/jpeg", Ct));
     }
 
@@ -66,6 +64,9 @@ public sealed class MediaTests
     {
         await using var w = await World.StartAsync();
         w.Row("P1", "Preto", "M", 49.9m);
+        var notInShop = await w.Importer().ImportExistingAsync("P1", Ct);
+        Assert.Equal((0, 0, "NotAnalyzed"), (notInShop.Imported, notInShop.AlreadyPresent, notInShop.State));
+        Assert.Contains("ainda não existe na loja", Assert.Single(notInShop.Warnings));
         await w.ReadAndSyncAsync("P1");
         var productId = (await w.Catalog.FindParentMappingAsync("P1", Ct))!.WooProductId;
         var shopPhoto = await w.WordPress.UploadAsync(

@@ -29,8 +29,11 @@ public sealed class ExistingMediaImportService(
 
     public async Task<ExistingMediaImportResult> ImportExistingAsync(string parentKey, CancellationToken ct)
     {
-        var mapping = await catalog.FindParentMappingAsync(parentKey, ct)
-            ?? throw new InvalidOperationException("O produto ainda não existe na loja; não há fotografias para importar.");
+        var mapping = await catalog.FindParentMappingAsync(parentKey, ct);
+        if (mapping is null)
+            return new ExistingMediaImportResult(parentKey, 0, 0, 0,
+                ["O produto ainda não existe na loja; não há fotografias para importar."],
+                (await catalog.GetParentStateAsync(parentKey, ct))?.MediaState ?? nameof(MediaOwnershipState.NotAnalyzed));
         var assigned = (await media.ListAssignmentsAsync(parentKey, ct)).Select(x => x.AssetId)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var warnings = new List<string>();
