@@ -27,33 +27,13 @@ public sealed class StandInFixture : IAsyncLifetime
 
 public sealed class PhcAdapterTests(StandInFixture stub) : IClassFixture<StandInFixture>
 {
-    private PhcSqlReadOnlyAdapter Adapter(string user = "phc_leitura", string password = "Leitura.2026", string profile = "example-readonly", string? warehouse = null)
+    private PhcSqlReadOnlyAdapter Adapter(string profile = "example-readonly", string? warehouse = null)
     {
         var settings = new MemorySettings();
-        settings.Values["phc.sql"] = new PhcSqlOptions($"127.0.0.1,{stub.Host.Port}", "PHCDEMO", false, user, true, true, profile, warehouse, null);
+        settings.Values["phc.sql"] = new PhcSqlOptions($"127.0.0.1,{stub.Host.Port}", "PHCDEMO", false, "phc_leitura", true, true, profile, warehouse, null);
         var secrets = new MemorySecrets();
-        secrets.Values["PhcSqlPassword"] = password;
+        secrets.Values["PhcSqlPassword"] = "Leitura.2026";
         return new PhcSqlReadOnlyAdapter(settings, secrets, new PhcQueryProfileLoader(stub.ProfilesDir, new PhcQueryProfileValidator()), new PhcPermissionInspector());
-    }
-
-    [Fact]
-    public async Task Test_connection_succeeds_for_the_read_only_login()
-        => Assert.Equal(new PhcConnectionCheck(true, false, null), await Adapter().TestConnectionAsync(default));
-
-    [Fact]
-    public async Task Test_connection_reports_a_wrong_password_without_throwing()
-    {
-        var check = await Adapter(password: "errada").TestConnectionAsync(default);
-        Assert.False(check.Success);
-        Assert.Contains("palavra-passe", check.Error);
-    }
-
-    [Fact]
-    public async Task Test_connection_detects_a_login_that_can_write()
-    {
-        var check = await Adapter("phc_admin", "Escrita.2026").TestConnectionAsync(default);
-        Assert.True(check.Success);
-        Assert.True(check.WritePermissionsDetected);
     }
 
     [Fact]

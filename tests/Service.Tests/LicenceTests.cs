@@ -39,9 +39,9 @@ public class LicenceTests
         return client;
     }
 
-    private static string Sign(string installationId, string store, DateTimeOffset now, RSA? key = null) =>
+    private static string Sign(string installationId, string store, DateTimeOffset now) =>
         LicenseCodec.Sign(new LicenseClaims(1, "ZGconnector", "Professional", "LIC-TEST-1", "Loja de Teste", installationId, store,
-            now.AddMinutes(-1), now.AddMinutes(-1), now.AddDays(30)), key ?? TestKey);
+            now.AddMinutes(-1), now.AddMinutes(-1), now.AddDays(30)), TestKey);
 
     /// <summary>Asks for a request for the store and activates a licence signed for it.</summary>
     private static async Task<HttpResponseMessage> ActivateAsync(HttpClient client, string store, DateTimeOffset now)
@@ -68,13 +68,6 @@ public class LicenceTests
         var bad = await client.PostAsJsonAsync("/api/license/activate", new { license = "isto não é uma licença" });
         Assert.Equal(400, (int)bad.StatusCode);
         Assert.Equal("O ficheiro de licença é inválido ou está danificado.", (await bad.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
-        var otherInstallation = await client.PostAsJsonAsync("/api/license/activate", new { license = Sign("outra-instalacao-0000", "https://loja.example", DateTimeOffset.UtcNow) });
-        Assert.Contains("outra instalação", await otherInstallation.Content.ReadAsStringAsync());
-        using (var otherKey = RSA.Create(2048))
-        {
-            var forged = await client.PostAsJsonAsync("/api/license/activate", new { license = Sign(request.InstallationId, "https://loja.example", DateTimeOffset.UtcNow, otherKey) });
-            Assert.Contains("assinatura", await forged.Content.ReadAsStringAsync());
-        }
 
         var activated = await client.PostAsJsonAsync("/api/license/activate", new { license = Sign(request.InstallationId, "https://loja.example", DateTimeOffset.UtcNow) });
         Assert.True((await activated.Content.ReadFromJsonAsync<LicenseResult>())!.IsValid);

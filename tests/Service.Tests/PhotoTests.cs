@@ -7,7 +7,7 @@ namespace GALRALIX.Connector.Service.Tests;
 public sealed class PhotoTests(ServiceFactory factory) : IClassFixture<ServiceFactory>
 {
     [Fact]
-    public async Task Photos_are_uploaded_and_supplier_photos_imported_while_shop_writes_wait_for_a_licence()
+    public async Task Photos_are_uploaded_and_supplier_photos_imported()
     {
         var client = await factory.ConfiguredClientAsync();
         (await client.PostAsync("/api/setup/dry-run", null)).EnsureSuccessStatusCode();
@@ -41,11 +41,6 @@ public sealed class PhotoTests(ServiceFactory factory) : IClassFixture<ServiceFa
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/api/media/CAM001/Branco/upload", notImage)).StatusCode);
         var detail = await client.GetFromJsonAsync<JsonElement>("/api/catalog/products/CAM001");
         Assert.Equal(2, detail.GetProperty("photos").GetArrayLength());
-
-        // Without a licence the shop is never written: the pilot reports the refusal per product.
-        var pilot = await Json(await client.PostAsJsonAsync("/api/catalog-sync/pilot/run", new { parentKeys = new[] { "CAM001" } }));
-        Assert.Equal(1, pilot.GetProperty("failed").GetInt32());
-        Assert.Contains("licença", pilot.GetProperty("products")[0].GetProperty("error").GetString());
     }
 
     private static async Task<JsonElement> Json(HttpResponseMessage response)

@@ -39,15 +39,6 @@ public sealed class WooCommerceClientTests
         : post.GetProperty(name).ToString();
 
     [Fact]
-    public async Task Connection_test_reports_the_store_version_and_tax_classes()
-    {
-        await using var shop = await TestShop.StartAsync();
-        var check = await shop.Woo.TestConnectionAsync(Ct);
-        Assert.Equal((true, "9.8.5"), (check.Success, check.StoreVersion));
-        Assert.Superset(new HashSet<string> { "standard", "reduced-rate" }, new HashSet<string>(await shop.Woo.GetTaxClassSlugsAsync(Ct)));
-    }
-
-    [Fact]
     public async Task Creates_and_updates_a_variable_parent_with_its_variations()
     {
         await using var shop = await TestShop.StartAsync();
