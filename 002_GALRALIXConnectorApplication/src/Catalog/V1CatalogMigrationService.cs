@@ -43,7 +43,7 @@ public sealed class V1CatalogMigrationService
         var skipped = 0;
         foreach (var parent in parents)
         {
-            // Parents that are not Standard or that have several variants are never linked. Each
+            // Parents that are not Simple or that have several variants are never linked. Each
             // of their variants that has an old mapping is counted as seen and skipped.
             if (parent.Kind != CatalogProductKind.Simple || parent.Variants.Count != 1)
             {
