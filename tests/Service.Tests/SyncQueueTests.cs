@@ -1,7 +1,12 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json;
+using GALRALIX.Connector.Application.Abstractions;
 using GALRALIX.Connector.Domain.Sync;
+using GALRALIX.Connector.Infrastructure.WooCommerce.Configuration;
 using GALRALIX.Connector.Service.Commands;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GALRALIX.Connector.Service.Tests;
 
@@ -35,6 +40,28 @@ public class SyncQueueTests
         var dead = await CatalogAutoSyncTests.UntilAsync(client, "/api/jobs?status=dead_letter", x => x.GetArrayLength() > 0);
         Assert.Contains("licença", dead[0].GetProperty("lastError").GetString());
         Assert.True((await (await client.PostAsync("/api/sync/pause", null)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("paused").GetBoolean());
+    }
+
+    [Fact]
+    public async Task A_job_whose_shop_call_times_out_is_scheduled_for_another_attempt()
+    {
+        using var factory = new ServiceFactory();
+        var client = await CatalogAutoSyncTests.ConfigureAsync(factory);
+        Assert.Equal(202, (int)(await client.PostAsync("/api/sync/run/full", null)).StatusCode);
+        await CatalogAutoSyncTests.UntilAsync(client, "/api/sync/status", x => IsFinished(x, SyncMode.FullIncremental));
+        await CatalogAutoSyncTests.CompleteSetupAsync(client);
+
+        // A shop that takes the connection and never answers, with a one-second timeout.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        await factory.Services.GetRequiredService<ISettingsStore>().SetAsync("woocommerce.options",
+            new WooCommerceOptions($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/", true, 1), DateTimeOffset.UtcNow, default);
+        (await client.PostAsync("/api/sync/resume", null)).EnsureSuccessStatusCode();
+
+        var retried = await CatalogAutoSyncTests.UntilAsync(client, "/api/jobs?status=pending",
+            x => x.EnumerateArray().Any(j => j.GetProperty("attempts").GetInt32() == 1));
+        Assert.Contains(retried.EnumerateArray(), j => j.GetProperty("lastError").GetString() is { Length: > 0 });
+        await client.PostAsync("/api/sync/pause", null);
     }
 
     [Fact]

@@ -146,7 +146,9 @@ public sealed class SyncJobProcessor
 
             await _jobs.CompleteAsync(job.Id, _time.GetUtcNow(), ct);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        // A shop call that timed out is cancelled without the caller's token, so it is classified
+        // like any other failure; only the caller's own cancellation leaves the job as it is.
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             // job.Attempts counts earlier failures, and this failure makes one more. A job first
             // failing with Attempts 0 is stored with 1.
