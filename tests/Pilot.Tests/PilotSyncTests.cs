@@ -1,7 +1,10 @@
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using GALRALIX.Connector.Application.Models;
 using GALRALIX.Connector.Domain.Products;
+using GALRALIX.Connector.Infrastructure.WooCommerce.Configuration;
 using static ShopServer.ShopStore;
 
 namespace Pilot.Tests;
@@ -49,6 +52,14 @@ public sealed class PilotSyncTests
         var fourth = (await w.ReadAndSyncAsync("P1")).Products[0];
         Assert.Contains(fourth.Warnings, x => x.Contains("desativada"));
         Assert.Equal(["private", "publish"], w.Variations(p1).Select(v => Str(v["status"])).Order());
+
+        // A shop that stops answering fails each product on its own timeout, and the run still ends.
+        using var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        await w.Settings.SetAsync("woocommerce.options",
+            new WooCommerceOptions($"https://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/", false, 1), DateTimeOffset.UtcNow, Ct);
+        var timedOut = await w.Pilot.SyncSelectedAsync(["P1", "P2"], Ct);
+        Assert.Equal((2, 0, 2), (timedOut.Requested, timedOut.Succeeded, timedOut.Failed));
     }
 
     [Fact]

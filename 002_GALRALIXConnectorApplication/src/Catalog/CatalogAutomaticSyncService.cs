@@ -144,7 +144,7 @@ public sealed class CatalogAutomaticSyncService
 
         // During the first load, if every changed product is in backoff or blocked, the cycle
         // writes no products. It only records a waiting state. The message names conflicts when
-        // any block matched, otherwise the retry count.
+        // any changed product is blocked, otherwise the retry count.
         if (isInitialSync && selectedKeys.Length == 0 && changedKeys.Length > 0)
         {
             var (waitingSucceeded, waitingBlocked) = CalculateInitialProgress(
@@ -162,8 +162,8 @@ public sealed class CatalogAutomaticSyncService
                 waitingBlocked,
                 dryRun.BlockingCount,
                 state.FailedProducts,
-                blockedKeys.Count > 0
-                    ? $"{blockedKeys.Count} conflito(s) aguardam alteração PHC ou reprocessamento manual."
+                blockedThisCycle > 0
+                    ? $"{blockedThisCycle} conflito(s) aguardam alteração PHC ou reprocessamento manual."
                     : $"{pendingBeyondLimit} produto(s) aguardam nova tentativa automática.");
             await _settingsStore.SetAsync("catalog.initial_sync.state", waitingState, DateTimeOffset.UtcNow, ct);
             return new CatalogAutomaticSyncCycleResult(
@@ -489,7 +489,7 @@ public sealed class CatalogAutomaticSyncService
                     DateTimeOffset.UtcNow), ct);
                 succeeded++;
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 failed++;
                 // The message is cut to 500 characters before it goes into history and the failure

@@ -129,8 +129,10 @@ public sealed partial class CatalogPilotSyncService
                         recreateMissingOriginal);
                     results.Add(result);
                     // A successful sync lifts any identity-conflict block left on this key by an
-                    // earlier failed run, so the next run is not refused.
-                    await CatalogSyncBlock.ClearAsync(_settingsStore, key, ct);
+                    // earlier failed run, so the next run is not refused. The product is already
+                    // written, so a failure to lift the block does not make it a failed result.
+                    try { await CatalogSyncBlock.ClearAsync(_settingsStore, key, ct); }
+                    catch (Exception ex) when (ex is not OperationCanceledException) { }
                     await TryAddHistoryAsync(new CatalogSyncHistoryEntry(
                         Id: 0,
                         ParentKey: key,
@@ -150,7 +152,8 @@ public sealed partial class CatalogPilotSyncService
                     else if (result.Status is "unchanged" or "review_hold") unchanged++;
                     else updated++;
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                // A timed-out shop call fails only its product; the caller's cancellation stops the run.
+                catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                 {
                     failed++;
                     var error = Sanitize(ex.Message);
