@@ -135,9 +135,10 @@ public static class MediaEndpoints
             IMediaStore store,
             CancellationToken ct) =>
         {
-            // Parsing is case-insensitive. NotAnalyzed is rejected here, so only Imported or
-            // Managed can be set.
+            // Parsing is case-insensitive. A number that names no state and NotAnalyzed are
+            // rejected here, so only Imported or Managed can be set.
             if (!Enum.TryParse<Domain.Catalog.MediaOwnershipState>(request.State, true, out var state)
+                || !Enum.IsDefined(state)
                 || state == Domain.Catalog.MediaOwnershipState.NotAnalyzed)
             {
                 return Results.BadRequest(new { error = "Estado permitido: Imported ou Managed." });
