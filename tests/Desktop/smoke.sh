@@ -4,7 +4,7 @@
 # reports on standard output. Usage: smoke.sh [path to GALRALIX.Connector.Desktop.exe]
 set -u
 root="$(cd "$(dirname "$0")/../.." && pwd)"
-exe="${1:-$root/008_GALRALIX/bin/Debug/net48/GALRALIX.Connector.Desktop.exe}"
+exe="${1:-$root/GALRALIX.Connector.Desktop/bin/Debug/net48/GALRALIX.Connector.Desktop.exe}"
 log="$(mktemp)"
 setsid xvfb-run -a mono "$exe" >"$log" 2>&1 &
 pid=$!
