@@ -32,8 +32,8 @@ public sealed class CatalogAutomaticSyncService
     {
         maxProductsPerCycle = Math.Clamp(maxProductsPerCycle, 1, 100);
         var settings = CatalogAutomaticSyncSettings.Normalize(
-            await _settingsStore.GetAsync<CatalogAutomaticSyncSettings>("catalog.automatic_sync", ct));
-        var state = await _settingsStore.GetAsync<CatalogInitialSyncState>("catalog.initial_sync.state", ct)
+            await _settingsStore.GetAsync<CatalogAutomaticSyncSettings>(ConnectorSettingKeys.CatalogAutomaticSync, ct));
+        var state = await _settingsStore.GetAsync<CatalogInitialSyncState>(ConnectorSettingKeys.CatalogInitialSyncState, ct)
             ?? CatalogInitialSyncState.Empty;
         var isInitialSync = !CatalogInitialSyncState.IsCompletedStatus(state.Status);
         var initialStartedAt = state.StartedAt ?? (isInitialSync ? DateTimeOffset.UtcNow : null);
@@ -125,7 +125,7 @@ public sealed class CatalogAutomaticSyncService
                 dryRun.BlockingCount > 0
                     ? $"Carga inicial concluída com {dryRun.BlockingCount} produto(s) bloqueado(s)."
                     : null);
-            await _settingsStore.SetAsync("catalog.initial_sync.state", completedState, DateTimeOffset.UtcNow, ct);
+            await _settingsStore.SetAsync(ConnectorSettingKeys.CatalogInitialSyncState, completedState, DateTimeOffset.UtcNow, ct);
             return new CatalogAutomaticSyncCycleResult(
                 dryRun.ParentCount,
                 changedKeys.Length,
@@ -165,7 +165,7 @@ public sealed class CatalogAutomaticSyncService
                 blockedThisCycle > 0
                     ? $"{blockedThisCycle} conflito(s) aguardam alteração PHC ou reprocessamento manual."
                     : $"{pendingBeyondLimit} produto(s) aguardam nova tentativa automática.");
-            await _settingsStore.SetAsync("catalog.initial_sync.state", waitingState, DateTimeOffset.UtcNow, ct);
+            await _settingsStore.SetAsync(ConnectorSettingKeys.CatalogInitialSyncState, waitingState, DateTimeOffset.UtcNow, ct);
             return new CatalogAutomaticSyncCycleResult(
                 dryRun.ParentCount,
                 changedKeys.Length,
@@ -203,7 +203,7 @@ public sealed class CatalogAutomaticSyncService
                 dryRun.BlockingCount,
                 state.FailedProducts,
                 null);
-            await _settingsStore.SetAsync("catalog.initial_sync.state", processingState, DateTimeOffset.UtcNow, ct);
+            await _settingsStore.SetAsync(ConnectorSettingKeys.CatalogInitialSyncState, processingState, DateTimeOffset.UtcNow, ct);
         }
 
         CatalogPilotSyncResult? sync = null;
@@ -255,7 +255,7 @@ public sealed class CatalogAutomaticSyncService
                 dryRun.BlockingCount,
                 state.FailedProducts + syncFailed,
                 error);
-            await _settingsStore.SetAsync("catalog.initial_sync.state", initialState, DateTimeOffset.UtcNow, ct);
+            await _settingsStore.SetAsync(ConnectorSettingKeys.CatalogInitialSyncState, initialState, DateTimeOffset.UtcNow, ct);
         }
 
         return new CatalogAutomaticSyncCycleResult(

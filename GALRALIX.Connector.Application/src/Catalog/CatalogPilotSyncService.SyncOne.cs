@@ -16,9 +16,9 @@ public sealed partial class CatalogPilotSyncService
         var stored = await _catalog.GetCatalogShapeAsync(key, ct)
             ?? throw new InvalidOperationException(
                 $"O produto '{key}' não existe no catálogo lido do PHC. Execute primeiro a leitura do catálogo.");
-        var settings = await _settingsStore.GetAsync<ConnectorSettings>("connector.settings", ct)
+        var settings = await _settingsStore.GetAsync<ConnectorSettings>(ConnectorSettingKeys.Connector, ct)
             ?? ConnectorSettings.Default;
-        var rules = await _settingsStore.GetAsync<PublicationRules>("publication.rules", ct)
+        var rules = await _settingsStore.GetAsync<PublicationRules>(ConnectorSettingKeys.PublicationRules, ct)
             ?? PublicationRules.Default;
 
         // The tax classes are applied again with the current mappings, exactly as the dry run

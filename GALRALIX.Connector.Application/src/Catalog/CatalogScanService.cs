@@ -39,7 +39,7 @@ public sealed class CatalogScanService
 
     public async Task<CatalogDryRunResult> DryRunAsync(CancellationToken ct)
     {
-        var settings = await settingsStore.GetAsync<ConnectorSettings>("connector.settings", ct)
+        var settings = await settingsStore.GetAsync<ConnectorSettings>(ConnectorSettingKeys.Connector, ct)
             ?? ConnectorSettings.Default;
         var run = await runs.StartAsync(SyncMode.DryRun, ct);
 
@@ -59,7 +59,7 @@ public sealed class CatalogScanService
             // the scan before shapes, scope or migration seeds are touched.
             EnsureGlobalVariantSkuUniqueness(parents);
             var items = new List<CatalogDryRunItem>();
-            var publicationRules = await settingsStore.GetAsync<PublicationRules>("publication.rules", ct)
+            var publicationRules = await settingsStore.GetAsync<PublicationRules>(ConnectorSettingKeys.PublicationRules, ct)
                 ?? PublicationRules.Default;
             var blockingParents = 0;
             var creates = 0;

@@ -10,7 +10,7 @@ namespace GALRALIX.Connector.Application.Catalog;
 /// </summary>
 public sealed class PublicationRulesService
 {
-    private const string RulesKey = "publication.rules";
+    private const string RulesKey = ConnectorSettingKeys.PublicationRules;
 
     private readonly ISettingsStore _settings;
     private readonly ICatalogStore _catalog;
