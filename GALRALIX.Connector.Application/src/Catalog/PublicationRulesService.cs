@@ -132,9 +132,9 @@ public sealed class PublicationRulesService
         // Each tag's count is the number of distinct parents carrying it, not the number of
         // variants. For example, three variants of one parent tagged "x" give a count of 1.
         var tags = products
-            .SelectMany(x => x.Tags.Select(tag => (Family: x.ParentKey, Tag: tag)))
+            .SelectMany(x => x.Tags.Select(tag => (ParentKey: x.ParentKey, Tag: tag)))
             .GroupBy(x => x.Tag, StringComparer.OrdinalIgnoreCase)
-            .Select(group => new PublicationTagOption(group.Key, group.Select(x => x.Family).Distinct(StringComparer.OrdinalIgnoreCase).Count()))
+            .Select(group => new PublicationTagOption(group.Key, group.Select(x => x.ParentKey).Distinct(StringComparer.OrdinalIgnoreCase).Count()))
             .OrderBy(x => x.Tag, StringComparer.OrdinalIgnoreCase)
             .ToArray();
         return new PublicationPanelState(rules, families, tags, BuildPreview(products, rules));
