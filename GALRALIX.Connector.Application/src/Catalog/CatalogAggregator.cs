@@ -80,7 +80,7 @@ public static class CatalogAggregator
                 var purchasable = activeRows.Length > 0;
                 // Takes the first non-blank variant code in group order, which may come from a
                 // different row than the representative.
-                var sourceStyleKey = group
+                var variantCode = group
                     .Select(x => x.Snapshot.VariantCode?.Trim())
                     .FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
                 // Several raw colours can map to one SKU; the display name with the most non-ASCII
@@ -104,7 +104,7 @@ public static class CatalogAggregator
                     purchasable)
                 {
                     PhcReference = first.Reference.Trim(),
-                    PhcVariantCode = sourceStyleKey,
+                    PhcVariantCode = variantCode,
                     RawColor = representative.Color?.Trim()
                 };
             })
