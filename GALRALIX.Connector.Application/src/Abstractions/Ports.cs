@@ -144,14 +144,14 @@ public interface ITaxonomyStore
     Task<IReadOnlyList<TaxonomyMapping>> ListCategoriesAsync(CancellationToken ct);
     Task UpsertCategoryAsync(TaxonomyMapping mapping, CancellationToken ct);
 
-    // Tags (PT-039) — per pai.
+    // Tags — per pai.
     Task<IReadOnlyList<string>> GetTagsAsync(string parentKey, CancellationToken ct);
     /// <summary>
     /// Takes the parent's whole tag list in one call.
     /// </summary>
     Task SetTagsAsync(string parentKey, IReadOnlyList<string> tags, CancellationToken ct);
 
-    // Aliases de atributos globais (PT-039).
+    // Aliases de atributos globais.
     Task<string?> GetAttributeAliasAsync(string attributeName, string phcValue, CancellationToken ct);
     /// <summary>
     /// Maps one business-system value of an attribute to its shop value.
