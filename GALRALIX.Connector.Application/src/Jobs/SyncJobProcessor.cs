@@ -49,7 +49,7 @@ public sealed class SyncJobProcessor
             // When no settings are stored, ConnectorSettings.Default applies, so
             // InactiveProductPolicy always has a value.
             var settings = (await _settingsStore.GetAsync<Configuration.ConnectorSettings>(
-                               "connector.settings",
+                               ConnectorSettingKeys.Connector,
                                ct))
                            ?? ConnectorSettings.Default;
 

@@ -18,7 +18,7 @@ public sealed class ProductScanService
     public ProductScanService(IPhcAdapter phc,ProductSyncPlanner planner,ISyncJobStore jobs,ISettingsStore settingsStore,GALRALIX.Connector.Application.Runs.SyncRunCoordinator runs){_phc=phc;_planner=planner;_jobs=jobs;_settingsStore=settingsStore;_runs=runs;}
     public async Task<SyncScanResult> ScanAsync(GALRALIX.Connector.Domain.Sync.SyncMode mode,string? reference,CancellationToken ct)
     {
-        var settings=await _settingsStore.GetAsync<Configuration.ConnectorSettings>("connector.settings",ct)??Configuration.ConnectorSettings.Default;
+        var settings=await _settingsStore.GetAsync<Configuration.ConnectorSettings>(Configuration.ConnectorSettingKeys.Connector,ct)??Configuration.ConnectorSettings.Default;
         var run=await _runs.StartAsync(mode,ct);
         var preview=new List<SyncPlanItem>();
         int seen=0,created=0,updated=0,unchanged=0,failed=0;
