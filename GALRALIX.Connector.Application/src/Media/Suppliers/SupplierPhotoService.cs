@@ -90,8 +90,8 @@ public sealed class SupplierPhotoService(ISettingsStore settings, ICatalogStore 
                 if (found.Count >= 40 || found.Count > 0 && (supplier.Kind != "boss" || !string.IsNullOrWhiteSpace(request.ProductUrl))) break;
                 try
                 {
-                    var productPhoto = await reader.ReadAsync(productPage, [search.IdnHost], false, timeout.Token);
-                    found.AddRange(SupplierImageParser.Extract(Encoding.UTF8.GetString(productPhoto.Bytes), productPhoto.FinalUri, reference, supplier.Kind));
+                    var productPageDownload = await reader.ReadAsync(productPage, [search.IdnHost], false, timeout.Token);
+                    found.AddRange(SupplierImageParser.Extract(Encoding.UTF8.GetString(productPageDownload.Bytes), productPageDownload.FinalUri, reference, supplier.Kind));
                 }
                 catch (Exception ex) when (ex is HttpRequestException or InvalidDataException) { warnings.Add("Não foi possível consultar uma página de produto do fornecedor."); }
                 catch (OperationCanceledException) when (!ct.IsCancellationRequested && found.Count > 0) { warnings.Add("A pesquisa atingiu o limite de tempo; são apresentadas as fotos já encontradas."); break; }
