@@ -195,7 +195,7 @@ public static class SetupEndpoints
             // of failing.
             var storeUrl = wooOptions?.StoreUrl ?? string.Empty;
 
-            // ADR-0051: Armazém e Tabela de Preços são da ligação PHC, não do
+            // Armazém e Tabela de Preços são da ligação PHC, não do
             // contrato nem da página Sincronização — persistem em phc.sql.
             var phcOptions = await settings.GetAsync<PhcSqlOptions>("phc.sql", ct);
             // Only an existing PHC connection gets the new warehouse and price-list codes; with no
