@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
+using GALRALIX.Connector.Application;
 using GALRALIX.Connector.Application.Abstractions;
 using GALRALIX.Connector.Application.Configuration;
 using GALRALIX.Connector.Infrastructure.PHC.Sql;
@@ -53,7 +54,7 @@ public static class DiagnosticsEndpoints
                 var diag = new
                 {
                     generatedAt = DateTimeOffset.UtcNow,
-                    version = "v56.0.1",
+                    version = ReleaseInfo.DisplayVersion,
                     storeHost = host,
                     syncIntervalMinutes = connector.SyncInterval.TotalMinutes,
                     syncCategories = connector.SyncCategories,

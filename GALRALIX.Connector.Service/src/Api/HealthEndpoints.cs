@@ -1,3 +1,4 @@
+using GALRALIX.Connector.Application;
 using GALRALIX.Connector.Application.Abstractions;
 using GALRALIX.Connector.Application.Configuration;
 using GALRALIX.Connector.Application.Models;
@@ -19,7 +20,7 @@ public static class HealthEndpoints
         endpoints.MapGet("/api/desktop/status", () => Results.Ok(new
         {
             appId = "zgconnector.desktop.v1",
-            connectorVersion = "56.0.1"
+            connectorVersion = ReleaseInfo.Version
         }));
 
         endpoints.MapGet("/api/health", async (
@@ -47,7 +48,7 @@ public static class HealthEndpoints
             return Results.Ok(new
             {
                 product = "ZGconnector",
-                version = "v56.0.1",
+                version = ReleaseInfo.DisplayVersion,
                 ready = setup.IsReady,
                 missing = setup.Missing,
                 paused = connector.IsPaused,
