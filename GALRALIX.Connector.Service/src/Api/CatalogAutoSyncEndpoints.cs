@@ -26,9 +26,9 @@ public static class CatalogAutoSyncEndpoints
             // While the initial sync has not started and no cycle is running, an enabled schedule
             // is reported as waiting for the initial start with no next run, overriding the stored
             // state in this response only.
-            var boundedInitial = string.Equals(
+            var initialNotStarted = string.Equals(
                 initial.Status, "not_started", StringComparison.OrdinalIgnoreCase);
-            var effective = config.Enabled && boundedInitial && !coordinator.IsRunning
+            var effective = config.Enabled && initialNotStarted && !coordinator.IsRunning
                 ? state with
                 {
                     Status = "initial_sync_waiting_start",
@@ -101,7 +101,7 @@ public static class CatalogAutoSyncEndpoints
 
                 var pendingInitial =
                     !CatalogInitialSyncState.IsCompletedStatus(initial.Status);
-                var boundedInitial = string.Equals(
+                var initialNotStarted = string.Equals(
                     initial.Status, "not_started", StringComparison.OrdinalIgnoreCase);
                 // Status precedence: an active send wins, then a waiting initial sync, then a
                 // pending initial sync, otherwise scheduled. A running cycle keeps its next-run
@@ -111,12 +111,12 @@ public static class CatalogAutoSyncEndpoints
                 {
                     Status = coordinator.IsSending
                         ? "running"
-                        : boundedInitial
+                        : initialNotStarted
                             ? "initial_sync_waiting_start"
                             : pendingInitial ? "initial_sync_pending" : "scheduled",
                     NextRunAt = coordinator.IsRunning
                         ? state.NextRunAt
-                        : boundedInitial ? null : DateTimeOffset.UtcNow,
+                        : initialNotStarted ? null : DateTimeOffset.UtcNow,
                     LastError = null
                 };
             }
