@@ -50,7 +50,7 @@ public static class DiagnosticsEndpoints
                 var connector = await settings.GetAsync<ConnectorSettings>("connector.settings", ct) ?? ConnectorSettings.Default;
                 // Only the host of the store URL is exported; an invalid or relative URL gives
                 // null instead of failing the export.
-                var host = Uri.TryCreate(connector.StoreUrl, UriKind.Absolute, out var u) ? u.Host : null;
+                var host = Uri.TryCreate(connector.StoreUrl, UriKind.Absolute, out var storeUri) ? storeUri.Host : null;
                 var diag = new
                 {
                     generatedAt = DateTimeOffset.UtcNow,
@@ -74,21 +74,21 @@ public static class DiagnosticsEndpoints
                     // Files are filtered by policy before sorting, then the 14 most recently
                     // written are kept; an empty or missing folder yields a zip with
                     // diagnostics.json alone.
-                    foreach (var f in Directory.EnumerateFiles(ConnectorPaths.Logs, "connector-*.*")
+                    foreach (var logFile in Directory.EnumerateFiles(ConnectorPaths.Logs, "connector-*.*")
                         .Where(DiagnosticExportPolicy.IsSafeLogFile)
                         .OrderByDescending(File.GetLastWriteTimeUtc)
                         .Take(14))
                     {
-                        var e = zip.CreateEntry("logs/" + Path.GetFileName(f));
-                        await using var stream = e.Open();
+                        var logEntry = zip.CreateEntry("logs/" + Path.GetFileName(logFile));
+                        await using var stream = logEntry.Open();
                         await using var writer = new StreamWriter(stream, Encoding.UTF8);
                         // FileShare.ReadWrite and Delete let a log still being written or rotated
                         // by the logger be read without an IOException.
-                        await using var input = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 4096, useAsync: true);
+                        await using var input = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 4096, useAsync: true);
                         // A byte order mark, if present, overrides the UTF-8 default, so logs in
                         // another Unicode encoding are still read as text.
-                        using var canonicalReader = new StreamReader(input, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: false);
-                        while (await canonicalReader.ReadLineAsync(ct) is { } line)
+                        using var reader = new StreamReader(input, Encoding.UTF8, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: false);
+                        while (await reader.ReadLineAsync(ct) is { } line)
                             await writer.WriteLineAsync(SensitiveDataRedactor.Sanitize(line));
                     }
                 }
