@@ -7,6 +7,7 @@ namespace GALRALIX.Connector.Admin.Pages.Setup
     using Microsoft.AspNetCore.Mvc;
     using Microsoft.AspNetCore.Mvc.Rendering;
     using Microsoft.AspNetCore.Mvc.ViewFeatures;
+    using GALRALIX.Connector.Admin.Infrastructure;
     // Shell page. The supplier list replaces the "A carregar fornecedores…" placeholder once
     // supplierPhotos.showSettings() runs.
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Pages/Setup/PhotoSuppliers.cshtml")]
@@ -27,7 +28,7 @@ namespace GALRALIX.Connector.Admin.Pages.Setup
                 WriteAttributeValue("", 509, "/_content/GALRALIX.Connector.Admin/js/supplier-photos.js?v=", 509, 53, true);
                 // false marks this piece as a value rather than literal markup, so it is
                 // HTML-encoded when written.
-                WriteAttributeValue("", 562, "56.0.1", 562, 47, false);
+                WriteAttributeValue("", 562, AssetVersion.Value, 562, 47, false);
                 EndWriteAttribute();
                 // The inline call must follow the script tag. Otherwise supplierPhotos is not yet
                 // defined when it runs.
