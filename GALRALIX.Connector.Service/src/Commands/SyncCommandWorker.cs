@@ -106,5 +106,5 @@ public sealed class SyncCommandWorker(
     }
 
     private async Task<ConnectorSettings> ReadSettingsAsync(CancellationToken ct)
-        => await settings.GetAsync<ConnectorSettings>("connector.settings", ct) ?? ConnectorSettings.Default;
+        => await settings.GetAsync<ConnectorSettings>(ConnectorSettingKeys.Connector, ct) ?? ConnectorSettings.Default;
 }

@@ -171,7 +171,7 @@ public sealed class CatalogAutoSyncCoordinator
     private async Task<CatalogAutomaticSyncState> RunCycleAsync(string trigger, CancellationToken ct)
     {
         var config = CatalogAutomaticSyncSettings.Normalize(
-            await _settings.GetAsync<CatalogAutomaticSyncSettings>("catalog.automatic_sync", ct));
+            await _settings.GetAsync<CatalogAutomaticSyncSettings>(ConnectorSettingKeys.CatalogAutomaticSync, ct));
         var state = await GetStateAsync(ct) with { Status = "running", LastStartedAt = DateTimeOffset.UtcNow };
         await SaveStateAsync(state, ct);
         _sending = true;
@@ -180,7 +180,7 @@ public sealed class CatalogAutoSyncCoordinator
             using var scope = _scopes.CreateScope();
             var result = await scope.ServiceProvider.GetRequiredService<CatalogAutomaticSyncService>()
                 .RunCycleAsync(config.MaxProductsPerCycle, ct);
-            var initial = await _settings.GetAsync<CatalogInitialSyncState>("catalog.initial_sync.state", ct)
+            var initial = await _settings.GetAsync<CatalogInitialSyncState>(ConnectorSettingKeys.CatalogInitialSyncState, ct)
                 ?? CatalogInitialSyncState.Empty;
             var finished = DateTimeOffset.UtcNow;
             state = state with
@@ -228,8 +228,8 @@ public sealed class CatalogAutoSyncCoordinator
     /// null.
     /// </summary>
     public async Task<CatalogAutomaticSyncState> GetStateAsync(CancellationToken ct)
-        => await _settings.GetAsync<CatalogAutomaticSyncState>("catalog.automatic_sync.state", ct) ?? CatalogAutomaticSyncState.Empty;
+        => await _settings.GetAsync<CatalogAutomaticSyncState>(ConnectorSettingKeys.CatalogAutomaticSyncState, ct) ?? CatalogAutomaticSyncState.Empty;
 
     private Task SaveStateAsync(CatalogAutomaticSyncState state, CancellationToken ct)
-        => _settings.SetAsync("catalog.automatic_sync.state", state, DateTimeOffset.UtcNow, ct);
+        => _settings.SetAsync(ConnectorSettingKeys.CatalogAutomaticSyncState, state, DateTimeOffset.UtcNow, ct);
 }

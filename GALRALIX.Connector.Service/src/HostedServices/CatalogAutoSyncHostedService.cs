@@ -23,7 +23,7 @@ public sealed class CatalogAutoSyncHostedService(
     private async Task TickAsync(CancellationToken ct)
     {
         var config = CatalogAutomaticSyncSettings.Normalize(
-            await settings.GetAsync<CatalogAutomaticSyncSettings>("catalog.automatic_sync", ct));
+            await settings.GetAsync<CatalogAutomaticSyncSettings>(ConnectorSettingKeys.CatalogAutomaticSync, ct));
         if (!config.Enabled || coordinator.IsRunning)
         {
             if (!config.Enabled) _failedInRow = 0;
@@ -31,7 +31,7 @@ public sealed class CatalogAutoSyncHostedService(
         }
 
         // An initial sync that was never started waits for the user to start it from the settings.
-        var initial = await settings.GetAsync<CatalogInitialSyncState>("catalog.initial_sync.state", ct)
+        var initial = await settings.GetAsync<CatalogInitialSyncState>(ConnectorSettingKeys.CatalogInitialSyncState, ct)
             ?? CatalogInitialSyncState.Empty;
         var state = await coordinator.GetStateAsync(ct);
         if (string.Equals(initial.Status, "not_started", StringComparison.OrdinalIgnoreCase)
@@ -47,10 +47,10 @@ public sealed class CatalogAutoSyncHostedService(
 
         _failedInRow = 0;
         var current = CatalogAutomaticSyncSettings.Normalize(
-            await settings.GetAsync<CatalogAutomaticSyncSettings>("catalog.automatic_sync", ct));
-        await settings.SetAsync("catalog.automatic_sync", current with { Enabled = false }, time.GetUtcNow(), ct);
+            await settings.GetAsync<CatalogAutomaticSyncSettings>(ConnectorSettingKeys.CatalogAutomaticSync, ct));
+        await settings.SetAsync(ConnectorSettingKeys.CatalogAutomaticSync, current with { Enabled = false }, time.GetUtcNow(), ct);
         var reason = $"Sincronização automática pausada após {config.FailurePauseThreshold} ciclo(s) falhado(s) seguido(s). Último erro: {after.LastError}";
-        await settings.SetAsync("catalog.automatic_sync.state", after with
+        await settings.SetAsync(ConnectorSettingKeys.CatalogAutomaticSyncState, after with
         {
             Status = "paused",
             NextRunAt = null,

@@ -23,7 +23,7 @@ public sealed class CatalogReadHostedService(
     private async Task TickAsync(CancellationToken ct)
     {
         var config = CatalogReadSettings.Normalize(await settings.GetAsync<CatalogReadSettings>("catalog.read.settings", ct));
-        if (!config.Enabled || await settings.GetAsync<PhcSqlOptions>("phc.sql", ct) is null)
+        if (!config.Enabled || await settings.GetAsync<PhcSqlOptions>(ConnectorSettingKeys.PhcSql, ct) is null)
         {
             return;
         }

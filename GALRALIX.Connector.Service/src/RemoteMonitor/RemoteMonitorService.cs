@@ -169,7 +169,7 @@ public sealed class RemoteMonitorService(
     private async Task<MonitorHeartbeat> HeartbeatAsync(CancellationToken ct)
     {
         var read = await settings.GetAsync<CatalogReadState>("catalog.read.state", ct) ?? new CatalogReadState("waiting", null, null, null, 0, 0, 0, null);
-        var config = CatalogAutomaticSyncSettings.Normalize(await settings.GetAsync<CatalogAutomaticSyncSettings>("catalog.automatic_sync", ct));
+        var config = CatalogAutomaticSyncSettings.Normalize(await settings.GetAsync<CatalogAutomaticSyncSettings>(ConnectorSettingKeys.CatalogAutomaticSync, ct));
         var sync = await coordinator.GetStateAsync(ct);
         var backup = await backups.GetStateAsync(ct) ?? new BackupState(null, null, null, null);
         // The same 5,000-entry window as the local failures list, so both show the same count.

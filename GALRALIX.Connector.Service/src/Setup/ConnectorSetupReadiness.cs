@@ -15,7 +15,7 @@ public static class ConnectorSetupReadiness
     {
         var missing = new List<string>();
 
-        var phc = await settings.GetAsync<PhcSqlOptions>("phc.sql", ct);
+        var phc = await settings.GetAsync<PhcSqlOptions>(ConnectorSettingKeys.PhcSql, ct);
         if (phc is null || string.IsNullOrWhiteSpace(phc.Server) || string.IsNullOrWhiteSpace(phc.Database))
         {
             missing.Add("Ligação PHC (servidor e base de dados)");
@@ -26,7 +26,7 @@ public static class ConnectorSetupReadiness
             missing.Add("Credenciais SQL do PHC");
         }
 
-        var woo = await settings.GetAsync<WooCommerceOptions>("woocommerce.options", ct);
+        var woo = await settings.GetAsync<WooCommerceOptions>(ConnectorSettingKeys.WooCommerce, ct);
         if (woo is null || string.IsNullOrWhiteSpace(woo.StoreUrl))
         {
             missing.Add("Endereço da loja WooCommerce");
@@ -38,7 +38,7 @@ public static class ConnectorSetupReadiness
             missing.Add("Chaves da API WooCommerce");
         }
 
-        var rules = await settings.GetAsync<ConnectorSettings>("connector.settings", ct);
+        var rules = await settings.GetAsync<ConnectorSettings>(ConnectorSettingKeys.Connector, ct);
         if (rules?.TaxMappings is not { Count: > 0 })
         {
             missing.Add("Regras com pelo menos um mapeamento de IVA");
