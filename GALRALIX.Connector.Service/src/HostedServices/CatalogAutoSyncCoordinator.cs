@@ -143,7 +143,7 @@ public sealed class CatalogAutoSyncCoordinator
                     Status = "failed",
                     LastFinishedAt = finished,
                     NextRunAt = finished + interval,
-                    LastError = Sanitize(exception.Message)
+                    LastError = Truncate(exception.Message)
                 }, finished, CancellationToken.None);
                 throw;
             }
@@ -196,7 +196,7 @@ public sealed class CatalogAutoSyncCoordinator
                 LastFailedProducts = result.FailedProducts,
                 LastDeferredProducts = result.DeferredProducts,
                 LastBlockingProducts = result.BlockingProducts,
-                LastError = result.FailureSummaries.Count == 0 ? null : Sanitize(string.Join(" | ", result.FailureSummaries.Take(3)))
+                LastError = result.FailureSummaries.Count == 0 ? null : Truncate(string.Join(" | ", result.FailureSummaries.Take(3)))
             };
             _logger.LogInformation("Ciclo automático ({Trigger}) concluído: tentados={Attempted}, sucesso={Succeeded}, falhas={Failed}.", trigger, result.AttemptedProducts, result.SucceededProducts, result.FailedProducts);
         }
@@ -209,7 +209,7 @@ public sealed class CatalogAutoSyncCoordinator
                 Status = "failed",
                 LastFinishedAt = finished,
                 NextRunAt = config.Enabled ? finished.AddMinutes(config.IntervalMinutes) : null,
-                LastError = Sanitize(exception.Message)
+                LastError = Truncate(exception.Message)
             };
         }
         finally
@@ -221,7 +221,7 @@ public sealed class CatalogAutoSyncCoordinator
         return state;
     }
 
-    private static string Sanitize(string message) => message.Length <= 500 ? message : message[..500];
+    private static string Truncate(string message) => message.Length <= 500 ? message : message[..500];
 
     /// <summary>
     /// When no state has been stored yet, CatalogAutomaticSyncState.Empty is returned instead of
