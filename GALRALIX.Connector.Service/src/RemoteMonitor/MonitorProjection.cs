@@ -11,8 +11,8 @@ public static class MonitorProjection
     {
         // Rejects over-long input, non-HTTPS, missing host, credentials, query or fragment, so the
         // result is a bare HTTPS address.
-        if (value.Length > 2048 || !Uri.TryCreate(value.Trim(), UriKind.Absolute, out var u) || u.Scheme != "https" || string.IsNullOrWhiteSpace(u.Host) || u.UserInfo.Length > 0 || u.Query.Length > 0 || u.Fragment.Length > 0) throw new InvalidDataException("Indica o endereço HTTPS da loja, sem utilizador, parâmetros ou fragmentos.");
-        return u.AbsoluteUri.TrimEnd('/');
+        if (value.Length > 2048 || !Uri.TryCreate(value.Trim(), UriKind.Absolute, out var uri) || uri.Scheme != "https" || string.IsNullOrWhiteSpace(uri.Host) || uri.UserInfo.Length > 0 || uri.Query.Length > 0 || uri.Fragment.Length > 0) throw new InvalidDataException("Indica o endereço HTTPS da loja, sem utilizador, parâmetros ou fragmentos.");
+        return uri.AbsoluteUri.TrimEnd('/');
     }
 
     public static MonitorHeartbeat Create(CatalogReadState read, CatalogAutomaticSyncSettings config, CatalogAutomaticSyncState sync,
