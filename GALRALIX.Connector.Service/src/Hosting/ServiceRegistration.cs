@@ -79,7 +79,7 @@ public static class ServiceRegistration
         // Message handlers added with AddHttpMessageHandler must be registered with the container,
         // and as transient, since the handler factory builds a new instance for each pipeline.
         services.AddTransient<LicensedWriteHandler>();
-        services.AddSingleton<GALRALIX.Connector.Application.Media.Suppliers.SupplierPhotoService>();
+        services.AddSingleton<SupplierPhotoService>();
 
         services.AddScoped<ProductSyncPlanner>();
         services.AddScoped<CatalogTaxonomyEnricher>();
