@@ -4,7 +4,7 @@ using System.Text;
 namespace GALRALIX.Connector.Domain.Products;
 
 /// <summary>
-/// Idempotency primitive: deterministic hash of the synchronisable payload (ADR-0006).
+/// Idempotency primitive: deterministic hash of the synchronisable payload.
 /// Format: SHA-256 of unit-separator-joined normalized fields, hex-encoded, lowercase.
 /// This exact formatting must not change without a versioned migration.
 /// </summary>
