@@ -5,6 +5,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using GALRALIX.Connector.Application.Abstractions;
+using GALRALIX.Connector.Application.Configuration;
 using GALRALIX.Connector.Application.Errors;
 using GALRALIX.Connector.Application.Models;
 using GALRALIX.Connector.Domain.Catalog;
@@ -296,7 +297,7 @@ public sealed class WooCommerceClient(HttpClient http, ISettingsStore settings, 
 
     private async Task<JsonElement> SendAsync(HttpMethod method, string endpoint, object? body, CancellationToken ct)
     {
-        var options = await settings.GetAsync<WooCommerceOptions>("woocommerce.options", ct)
+        var options = await settings.GetAsync<WooCommerceOptions>(ConnectorSettingKeys.WooCommerce, ct)
             ?? throw new InvalidOperationException("Configuração WooCommerce em falta.");
         var key = await secrets.GetAsync(ConsumerKeySecret, ct);
         var secret = await secrets.GetAsync(ConsumerSecretSecret, ct);
