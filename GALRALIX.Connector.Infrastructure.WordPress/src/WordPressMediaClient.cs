@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using GALRALIX.Connector.Application.Abstractions;
+using GALRALIX.Connector.Application.Configuration;
 using GALRALIX.Connector.Infrastructure.WordPress.Configuration;
 
 namespace GALRALIX.Connector.Infrastructure.WordPress;
@@ -19,7 +20,7 @@ public sealed class WordPressMediaClient(HttpClient http, ISettingsStore setting
     {
         try
         {
-            var options = await _settings.GetAsync<WordPressMediaOptions>("wordpress.media", ct);
+            var options = await _settings.GetAsync<WordPressMediaOptions>(ConnectorSettingKeys.WordPressMedia, ct);
             // Missing configuration or credentials are returned as a failed check rather than
             // thrown, unlike the other public methods.
             if (options is null) return new WordPressMediaConnectionCheck(false, null, "Configuração WordPress Media em falta.");
@@ -57,7 +58,7 @@ public sealed class WordPressMediaClient(HttpClient http, ISettingsStore setting
     {
         // Zero and negative IDs are never valid media, so no request is made.
         if (mediaId <= 0) return null;
-        var options = await _settings.GetAsync<WordPressMediaOptions>("wordpress.media", ct)
+        var options = await _settings.GetAsync<WordPressMediaOptions>(ConnectorSettingKeys.WordPressMedia, ct)
             ?? throw new InvalidOperationException("Configuração WordPress Media em falta.");
         var username = await _secrets.GetAsync(UsernameSecret, ct);
         var applicationPassword = await _secrets.GetAsync(ApplicationPasswordSecret, ct);
@@ -111,7 +112,7 @@ public sealed class WordPressMediaClient(HttpClient http, ISettingsStore setting
 
     public async Task<WordPressMediaRef> UploadAsync(Stream content, string fileName, string mimeType, string altText, CancellationToken ct)
     {
-        var options = await _settings.GetAsync<WordPressMediaOptions>("wordpress.media", ct)
+        var options = await _settings.GetAsync<WordPressMediaOptions>(ConnectorSettingKeys.WordPressMedia, ct)
             ?? throw new InvalidOperationException("Configuração WordPress Media em falta.");
         var username = await _secrets.GetAsync(UsernameSecret, ct);
         var applicationPassword = await _secrets.GetAsync(ApplicationPasswordSecret, ct);
@@ -172,7 +173,7 @@ public sealed class WordPressMediaClient(HttpClient http, ISettingsStore setting
     {
         if (!Uri.TryCreate(sourceUrl, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps)
             throw new InvalidOperationException("A importação de media só aceita URLs HTTPS.");
-        var options = await _settings.GetAsync<WordPressMediaOptions>("wordpress.media", ct)
+        var options = await _settings.GetAsync<WordPressMediaOptions>(ConnectorSettingKeys.WordPressMedia, ct)
             ?? throw new InvalidOperationException("Configuração WordPress Media em falta.");
         var siteUri = ValidateBaseUri(options);
         // Only the host is compared, so the port and path may differ from the configured site.
