@@ -66,9 +66,9 @@ internal sealed class MainWindow : Form
         };
         ToolStripButton openBrowser = new("Abrir no navegador") { Alignment = ToolStripItemAlignment.Right };
         toolbar.Items.AddRange(new ToolStripItem[] { name, home, refresh, openBrowser });
-        home.Click += (_, _) => web?.CoreWebView2?.Navigate("http://127.0.0.1:5208/");
+        home.Click += (_, _) => web?.CoreWebView2?.Navigate(NavigationPolicy.Home);
         refresh.Click += (_, _) => web?.CoreWebView2?.Reload();
-        openBrowser.Click += (_, _) => OpenExternal("http://127.0.0.1:5208/");
+        openBrowser.Click += (_, _) => OpenExternal(NavigationPolicy.Home);
 
         StatusStrip statusBar = new() { BackColor = Color.White, SizingGrip = true, Padding = new Padding(12, 4, 12, 4) };
         statusBar.Items.Add(status);
