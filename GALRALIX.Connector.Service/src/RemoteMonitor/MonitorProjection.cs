@@ -1,3 +1,4 @@
+using GALRALIX.Connector.Application;
 using GALRALIX.Connector.Application.Catalog;
 using GALRALIX.Connector.Application.Configuration;
 using GALRALIX.Connector.Application.Models;
@@ -28,7 +29,7 @@ public static class MonitorProjection
             .Select(static x => (DateTimeOffset?)x.OccurredAt).Max();
         // Precedence: running beats a recorded error, which beats the enabled or paused setting.
         var state = running ? "running" : !string.IsNullOrWhiteSpace(sync.LastError) ? "error" : config.Enabled ? "enabled" : "paused";
-        return new("56.0.1", state, read.LastFinishedAt, lastSync, Math.Max(0, read.Products),
+        return new(ReleaseInfo.Version, state, read.LastFinishedAt, lastSync, Math.Max(0, read.Products),
             failed, Math.Max(0, blocked), backup.LastSucceededAt, !string.IsNullOrWhiteSpace(backup.LastError), !string.IsNullOrWhiteSpace(read.LastError));
     }
 }
