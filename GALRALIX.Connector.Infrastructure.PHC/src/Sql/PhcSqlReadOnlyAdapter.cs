@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using GALRALIX.Connector.Application.Abstractions;
 using GALRALIX.Connector.Application.Catalog;
+using GALRALIX.Connector.Application.Configuration;
 using GALRALIX.Connector.Application.Models;
 using GALRALIX.Connector.Domain.Products;
 using GALRALIX.Connector.Infrastructure.PHC.Configuration;
@@ -113,7 +114,7 @@ public sealed class PhcSqlReadOnlyAdapter : IPhcAdapter
 
     private async Task<(PhcSqlOptions Options, PhcQueryProfile Profile)> LoadAsync(CancellationToken ct)
     {
-        var options = await settings.GetAsync<PhcSqlOptions>("phc.sql", ct)
+        var options = await settings.GetAsync<PhcSqlOptions>(ConnectorSettingKeys.PhcSql, ct)
             ?? throw new InvalidOperationException("A ligação PHC ainda não foi configurada.");
         return (options, await profiles.LoadAsync(options.ProfileName, ct));
     }

@@ -17,10 +17,10 @@ public static class CatalogAutoSyncEndpoints
         {
             var config = CatalogAutomaticSyncSettings.Normalize(
                 await settings.GetAsync<CatalogAutomaticSyncSettings>(
-                    "catalog.automatic_sync", ct));
+                    ConnectorSettingKeys.CatalogAutomaticSync, ct));
             var state = await coordinator.GetStateAsync(ct);
             var initial = await settings.GetAsync<CatalogInitialSyncState>(
-                "catalog.initial_sync.state", ct)
+                ConnectorSettingKeys.CatalogInitialSyncState, ct)
                 ?? CatalogInitialSyncState.Empty;
             var readiness = await ConnectorSetupReadiness.CheckAsync(settings, secrets, ct);
             // While the initial sync has not started and no cycle is running, an enabled schedule
@@ -70,7 +70,7 @@ public static class CatalogAutoSyncEndpoints
                 request.MaxProductsPerCycle, request.FailurePauseThreshold,
                 request.IneligibleProductPolicy));
             await settings.SetAsync(
-                "catalog.automatic_sync", normalized, DateTimeOffset.UtcNow, ct);
+                ConnectorSettingKeys.CatalogAutomaticSync, normalized, DateTimeOffset.UtcNow, ct);
             // Choosing keep-published clears the catalog lifecycle states.
             if (normalized.IneligibleProductPolicy
                     == CatalogIneligibleProductPolicy.KeepPublished)
@@ -80,7 +80,7 @@ public static class CatalogAutoSyncEndpoints
 
             var state = await coordinator.GetStateAsync(ct);
             var initial = await settings.GetAsync<CatalogInitialSyncState>(
-                "catalog.initial_sync.state", ct)
+                ConnectorSettingKeys.CatalogInitialSyncState, ct)
                 ?? CatalogInitialSyncState.Empty;
             if (normalized.Enabled)
             {
@@ -95,7 +95,7 @@ public static class CatalogAutoSyncEndpoints
                         StartedAt = DateTimeOffset.UtcNow
                     };
                     await settings.SetAsync(
-                        "catalog.initial_sync.state", initial,
+                        ConnectorSettingKeys.CatalogInitialSyncState, initial,
                         DateTimeOffset.UtcNow, ct);
                 }
 
@@ -133,7 +133,7 @@ public static class CatalogAutoSyncEndpoints
 
             // The adjusted state is persisted so later status reads see it.
             await settings.SetAsync(
-                "catalog.automatic_sync.state", state,
+                ConnectorSettingKeys.CatalogAutomaticSyncState, state,
                 DateTimeOffset.UtcNow, ct);
 
             return Results.Ok(new

@@ -47,7 +47,7 @@ public static class DiagnosticsEndpoints
             using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
             {
                 // diagnostics.json — content-light overview without secrets.
-                var connector = await settings.GetAsync<ConnectorSettings>("connector.settings", ct) ?? ConnectorSettings.Default;
+                var connector = await settings.GetAsync<ConnectorSettings>(ConnectorSettingKeys.Connector, ct) ?? ConnectorSettings.Default;
                 // Only the host of the store URL is exported; an invalid or relative URL gives
                 // null instead of failing the export.
                 var host = Uri.TryCreate(connector.StoreUrl, UriKind.Absolute, out var storeUri) ? storeUri.Host : null;

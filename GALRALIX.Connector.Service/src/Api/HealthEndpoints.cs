@@ -33,7 +33,7 @@ public static class HealthEndpoints
             CancellationToken ct) =>
         {
             var setup = await ConnectorSetupReadiness.CheckAsync(settings, secrets, ct);
-            var connector = await settings.GetAsync<ConnectorSettings>("connector.settings", ct) ?? ConnectorSettings.Default;
+            var connector = await settings.GetAsync<ConnectorSettings>(ConnectorSettingKeys.Connector, ct) ?? ConnectorSettings.Default;
             // Live connection tests run only when setup is complete; until then phc and woo are
             // null, so a half-configured install does not call either system.
             var phcCheck = setup.IsReady ? await phc.TestConnectionAsync(ct) : null;

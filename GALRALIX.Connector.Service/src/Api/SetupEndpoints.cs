@@ -28,18 +28,18 @@ public static class SetupEndpoints
         // empty value counts as not saved.
         endpoints.MapGet("/api/setup/state", async (ISettingsStore settings, ISecretStore secrets, CancellationToken ct) =>
         {
-            var phc = await settings.GetAsync<PhcSqlOptions>("phc.sql", ct);
-            var woo = await settings.GetAsync<WooCommerceOptions>("woocommerce.options", ct);
+            var phc = await settings.GetAsync<PhcSqlOptions>(ConnectorSettingKeys.PhcSql, ct);
+            var woo = await settings.GetAsync<WooCommerceOptions>(ConnectorSettingKeys.WooCommerce, ct);
             // Rules that were never saved are shown as ConnectorSettings.Default, so the page
             // always has values to display.
-            var rules = await settings.GetAsync<ConnectorSettings>("connector.settings", ct) ?? ConnectorSettings.Default;
-            var complete = await settings.GetAsync<bool>("setup.complete", ct);
+            var rules = await settings.GetAsync<ConnectorSettings>(ConnectorSettingKeys.Connector, ct) ?? ConnectorSettings.Default;
+            var complete = await settings.GetAsync<bool>(ConnectorSettingKeys.SetupComplete, ct);
             var phcSecret = await secrets.GetAsync("PhcSqlPassword", ct);
             var wooKeySecret = await secrets.GetAsync("WooConsumerKey", ct);
             var wooSecretSecret = await secrets.GetAsync("WooConsumerSecret", ct);
             var wpUserSecret = await secrets.GetAsync("WordPressUsername", ct);
             var wpPassSecret = await secrets.GetAsync("WordPressApplicationPassword", ct);
-            var media = await settings.GetAsync<WordPressMediaOptions>("wordpress.media", ct);
+            var media = await settings.GetAsync<WordPressMediaOptions>(ConnectorSettingKeys.WordPressMedia, ct);
             return Results.Ok(new
             {
                 completed = complete,
@@ -68,7 +68,7 @@ public static class SetupEndpoints
                 request.WarehouseCode?.Trim(),
                 request.PriceListCode?.Trim());
 
-            await settings.SetAsync("phc.sql", options, DateTimeOffset.UtcNow, ct);
+            await settings.SetAsync(ConnectorSettingKeys.PhcSql, options, DateTimeOffset.UtcNow, ct);
 
             // A blank password keeps the stored secret, so the form can be saved again without
             // typing the password each time.
@@ -99,7 +99,7 @@ public static class SetupEndpoints
             // The third argument sets a fixed value of 30 for the shop connection; the media
             // connection below uses 60.
             var options = new WooCommerceOptions(request.StoreUrl.Trim(), request.AllowHttpForDevelopment, 30);
-            await settings.SetAsync("woocommerce.options", options, DateTimeOffset.UtcNow, ct);
+            await settings.SetAsync(ConnectorSettingKeys.WooCommerce, options, DateTimeOffset.UtcNow, ct);
 
             // Each blank credential keeps its stored value, so the key and the secret can be
             // replaced one at a time.
@@ -135,7 +135,7 @@ public static class SetupEndpoints
                 return Results.BadRequest(new { error = "A URL WordPress deve usar HTTPS." });
             }
 
-            await settings.SetAsync("wordpress.media", new WordPressMediaOptions(
+            await settings.SetAsync(ConnectorSettingKeys.WordPressMedia, new WordPressMediaOptions(
                 request.SiteUrl.Trim(),
                 request.AllowHttpForDevelopment,
                 60), DateTimeOffset.UtcNow, ct);
@@ -190,14 +190,14 @@ public static class SetupEndpoints
                 return Results.BadRequest(new { error = "Classes de IVA inexistentes no WooCommerce.", missing });
             }
 
-            var wooOptions = await settings.GetAsync<WooCommerceOptions>("woocommerce.options", ct);
+            var wooOptions = await settings.GetAsync<WooCommerceOptions>(ConnectorSettingKeys.WooCommerce, ct);
             // With no shop options saved yet, the rules are stored with an empty store URL instead
             // of failing.
             var storeUrl = wooOptions?.StoreUrl ?? string.Empty;
 
             // Armazém e Tabela de Preços são da ligação PHC, não do
             // contrato nem da página Sincronização — persistem em phc.sql.
-            var phcOptions = await settings.GetAsync<PhcSqlOptions>("phc.sql", ct);
+            var phcOptions = await settings.GetAsync<PhcSqlOptions>(ConnectorSettingKeys.PhcSql, ct);
             // Only an existing PHC connection gets the new warehouse and price-list codes; with no
             // saved "phc.sql" nothing is created here, and the rules still record the codes from
             // the request.
@@ -210,7 +210,7 @@ public static class SetupEndpoints
                     WarehouseCode = request.WarehouseCode?.Trim(),
                     PriceListCode = request.PriceListCode?.Trim(),
                 };
-                await settings.SetAsync("phc.sql", phcOptions, DateTimeOffset.UtcNow, ct);
+                await settings.SetAsync(ConnectorSettingKeys.PhcSql, phcOptions, DateTimeOffset.UtcNow, ct);
             }
 
             var configuration = new ConnectorSettings(
@@ -225,7 +225,7 @@ public static class SetupEndpoints
                 true,
                 Math.Clamp(request.MaxParallelWooRequests, 1, 4),
                 true);
-            await settings.SetAsync("connector.settings", configuration, DateTimeOffset.UtcNow, ct);
+            await settings.SetAsync(ConnectorSettingKeys.Connector, configuration, DateTimeOffset.UtcNow, ct);
 
             return Results.Ok(configuration);
         }).ValidateAntiforgery();
@@ -273,7 +273,7 @@ public static class SetupEndpoints
                 // flag as it was.
                 if (readiness.IsReady && result.BlockingCount == 0)
                 {
-                    await settings.SetAsync("setup.complete", true, DateTimeOffset.UtcNow, ct);
+                    await settings.SetAsync(ConnectorSettingKeys.SetupComplete, true, DateTimeOffset.UtcNow, ct);
                 }
 
                 return Results.Ok(result);

@@ -16,7 +16,7 @@ public static class SyncEndpoints
         {
             // Missing settings fall back to the defaults, so status works before anything has been
             // saved.
-            var connector = await settings.GetAsync<ConnectorSettings>("connector.settings", ct) ?? ConnectorSettings.Default;
+            var connector = await settings.GetAsync<ConnectorSettings>(ConnectorSettingKeys.Connector, ct) ?? ConnectorSettings.Default;
             // QueuedCount is the in-memory command queue; pending, processing and dead-letter
             // counts come from the job store, so both are reported separately.
             var queued = queue.QueuedCount;
@@ -35,21 +35,21 @@ public static class SyncEndpoints
         // writes to "connector.settings" leave whichever SetAsync runs last.
         endpoints.MapPost("/api/sync/pause", async (ISettingsStore store, CancellationToken ct) =>
         {
-            var settings = await store.GetAsync<ConnectorSettings>("connector.settings", ct) ?? ConnectorSettings.Default;
-            await store.SetAsync("connector.settings", settings with { IsPaused = true }, DateTimeOffset.UtcNow, ct);
+            var settings = await store.GetAsync<ConnectorSettings>(ConnectorSettingKeys.Connector, ct) ?? ConnectorSettings.Default;
+            await store.SetAsync(ConnectorSettingKeys.Connector, settings with { IsPaused = true }, DateTimeOffset.UtcNow, ct);
             return Results.Ok(new { paused = true });
         }).ValidateAntiforgery();
 
         endpoints.MapPost("/api/sync/resume", async (ISettingsStore store, CancellationToken ct) =>
         {
             // Resuming is refused until "setup.complete" is true; pausing has no such gate.
-            var setup = await store.GetAsync<bool>("setup.complete", ct);
+            var setup = await store.GetAsync<bool>(ConnectorSettingKeys.SetupComplete, ct);
             if (!setup)
             {
                 return Results.BadRequest(new { error = "Conclua o assistente e um Dry Run sem erros antes de ativar a sincronização." });
             }
-            var settings = await store.GetAsync<ConnectorSettings>("connector.settings", ct) ?? ConnectorSettings.Default;
-            await store.SetAsync("connector.settings", settings with { IsPaused = false }, DateTimeOffset.UtcNow, ct);
+            var settings = await store.GetAsync<ConnectorSettings>(ConnectorSettingKeys.Connector, ct) ?? ConnectorSettings.Default;
+            await store.SetAsync(ConnectorSettingKeys.Connector, settings with { IsPaused = false }, DateTimeOffset.UtcNow, ct);
             return Results.Ok(new { paused = false });
         }).ValidateAntiforgery();
 
