@@ -156,7 +156,7 @@ public sealed partial class CatalogPilotSyncService
                 catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                 {
                     failed++;
-                    var error = Sanitize(ex.Message);
+                    var error = Truncate(ex.Message);
                     // Only identity conflicts set a block, keyed by the source fingerprint; other
                     // failures are only counted and recorded, so they are retried as usual on the
                     // next run.
@@ -228,7 +228,7 @@ public sealed partial class CatalogPilotSyncService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            await _runs.FinishAsync(run.Id, "failed", Sanitize(ex.Message), ct);
+            await _runs.FinishAsync(run.Id, "failed", Truncate(ex.Message), ct);
             throw;
         }
     }
@@ -324,6 +324,6 @@ public sealed partial class CatalogPilotSyncService
     /// Messages are cut to the first 500 characters before being stored in results, blocks, history
     /// and the run.
     /// </summary>
-    private static string Sanitize(string message)
+    private static string Truncate(string message)
         => message.Length <= 500 ? message : message[..500];
 }

@@ -153,7 +153,7 @@ public sealed class SyncJobProcessor
             // job.Attempts counts earlier failures, and this failure makes one more. A job first
             // failing with Attempts 0 is stored with 1.
             var attempts = job.Attempts + 1;
-            var errorMessage = Sanitize(ex.Message);
+            var errorMessage = Truncate(ex.Message);
             var classification = FailureClassifier.Classify(ex);
 
             // Only retryable failures are retried, and only while the new attempt count is below
@@ -189,6 +189,6 @@ public sealed class SyncJobProcessor
     /// Error text is cut to its first 500 characters before it is stored with the job. Shorter
     /// messages are kept whole.
     /// </summary>
-    private static string Sanitize(string message)
+    private static string Truncate(string message)
         => message.Length <= 500 ? message : message[..500];
 }

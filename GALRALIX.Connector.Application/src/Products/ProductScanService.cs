@@ -35,7 +35,7 @@ public sealed class ProductScanService
                 var hash=ProductFingerprint.Compute(product);
                 item=await _planner.PlanAsync(product,hash,token);
             }
-            catch(Exception ex) when(ex is not OperationCanceledException){failed++;item=new SyncPlanItem(snapshot.Reference,GALRALIX.Connector.Domain.Sync.SyncAction.ManualIntervention,null,string.Empty,null,Sanitize(ex.Message));preview.Add(item);return;}
+            catch(Exception ex) when(ex is not OperationCanceledException){failed++;item=new SyncPlanItem(snapshot.Reference,GALRALIX.Connector.Domain.Sync.SyncAction.ManualIntervention,null,string.Empty,null,Truncate(ex.Message));preview.Add(item);return;}
             preview.Add(item);
             switch(item.Action)
             {
@@ -95,10 +95,10 @@ public sealed class ProductScanService
         {
             // The extra failure counts the aborted run itself, on top of any per-article failures.
             await _runs.UpdateAsync(run.Id,seen,created,updated,unchanged,failed+1,ct);
-            await _runs.FinishAsync(run.Id,"failed",Sanitize(ex.Message),ct);
+            await _runs.FinishAsync(run.Id,"failed",Truncate(ex.Message),ct);
             // Rethrown after the run is marked "failed", so callers still see the error.
             throw;
         }
     }
-    private static string Sanitize(string message)=>message.Length<=500?message:message[..500];
+    private static string Truncate(string message)=>message.Length<=500?message:message[..500];
 }
